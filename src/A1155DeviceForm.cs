@@ -114,7 +114,7 @@ namespace SelviNia
                 "A1155" => "1155",
                 "A1055S" => "1055S",
                 "A1055" => "1055",
-                _ => string.IsNullOrWhiteSpace(_productHint) ? "1155" : _productHint.Trim().Replace("A-", "", StringComparison.OrdinalIgnoreCase)
+                _ => string.IsNullOrWhiteSpace(_productHint) ? "1155" : System.Text.RegularExpressions.Regex.Replace(_productHint.Trim(), "A-", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             };
         }
 

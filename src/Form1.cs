@@ -724,6 +724,33 @@ namespace SelviNia
             }
         }
 
+        /// <summary>
+        /// Port name to the system's friendly description (on Windows its WMI device list, such as
+        /// "USB Serial Port (COM3)"); a port the system knows nothing of gets no entry. Never
+        /// throws: where the system offers no such list, the result is empty.
+        /// </summary>
+        private static Dictionary<string, string> QueryFriendlyNames(string[] ports)
+        {
+            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                using var searcher = new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
+                foreach (var device in searcher.Get())
+                {
+                    if (device["Name"] is not string name) continue;
+                    foreach (var p in ports)
+                    {
+                        if (name.IndexOf("(" + p + ")", StringComparison.OrdinalIgnoreCase) >= 0)
+                            result[p] = name;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return result;
+        }
+
         private void UpdatePortsTree(string[] ports, Dictionary<string, string> friendly)
         {
             // The selection is remembered by COM name, because Clear discards the node objects.
