@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ModbusSim;
+
+namespace SelviNia.Tests
+{
+    /// <summary>
+    /// A socat pseudo-terminal pair: the program's end as /dev/ttyUSB&lt;n&gt; (the first free n),
+    /// the device stand-in hosted in this process on the other end.
+    /// </summary>
+    public sealed class Bus : IDisposable
+    {
+        private readonly Process _socat;
+        public string Port { get; }
+        public Slave Slave { get; }
+
+        public Bus(params (int id, string product)[] stations)
+        {
+            int n = 0;
+            while (File.Exists($"/dev/ttyUSB{n}")) n++;
+            Port = $"/dev/ttyUSB{n}";
+            string bus = Path.Combine(Path.GetTempPath(), $"selvinia-bus{n}-{Guid.NewGuid():N}");
+            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={bus}") { UseShellExecute = false })!;
+            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(bus)); i++) Thread.Sleep(50);
+            Slave = new Slave(bus);
+            foreach (var (id, product) in stations) Slave.Add(id, product);
+        }
+
+        public Station this[int id] => Slave[id];
+
+        public void Dispose()
+        {
+            Slave.Dispose();
+            if (!_socat.HasExited) _socat.Kill();
+            _socat.WaitForExit(2000);
+            for (int i = 0; i < 40 && File.Exists(Port); i++) Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Runs a window on a UI thread of its own and drives it from a script on that thread.</summary>
+    public static class Ui
+    {
+        public static void Run<TForm>(Func<TForm> create, Func<TForm, Task> script, int timeoutMs = 90000) where TForm : Form
+        {
+            Exception? error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    var form = create();
+                    form.Shown += async (_, __) =>
+                    {
+                        try { await script(form); }
+                        catch (Exception e) { error = e; }
+                        foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close();
+                    };
+                    Application.Run(form);
+                }
+                catch (Exception e) { error ??= e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!thread.Join(timeoutMs)) throw new TimeoutException("window script did not finish");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>Waits on the UI thread, letting it run, until the condition holds.</summary>
+        public static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("waited for " + what);
+                await Task.Delay(50);
+            }
+        }
+
+        /// <summary>A private field of the window, such as one of its controls.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            for (var type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (field != null) return (T)field.GetValue(owner)!;
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        /// <summary>The open window of that type (a model window or a message box), once it shows.</summary>
+        public static async Task<Form> Window(Func<Form, bool> match, string what, int timeoutMs = 15000)
+        {
+            Form? found = null;
+            await Until(() => (found = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f))) != null, what, timeoutMs);
+            return found!;
+        }
+
+        /// <summary>The text of Mono's open message box, and its title.</summary>
+        public static async Task<(string text, string caption)> MessageBox(int timeoutMs = 15000)
+        {
+            var box = await Window(f => f.GetType().Name == "MessageBoxForm", "a message box", timeoutMs);
+            return (Field<string>(box, "msgbox_text"), box.Text);
+        }
+    }
+}
