@@ -18,6 +18,7 @@ namespace SelviNia.Tests
     public sealed class Bus : IDisposable
     {
         private readonly Process _socat;
+        private readonly string _bus;
         public string Port { get; }
         public Slave Slave { get; }
 
@@ -26,10 +27,10 @@ namespace SelviNia.Tests
             int n = 0;
             while (File.Exists($"/dev/ttyUSB{n}")) n++;
             Port = $"/dev/ttyUSB{n}";
-            string bus = Path.Combine(Path.GetTempPath(), $"selvinia-bus{n}-{Guid.NewGuid():N}");
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={bus}") { UseShellExecute = false })!;
-            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(bus)); i++) Thread.Sleep(50);
-            Slave = new Slave(bus);
+            _bus = Path.Combine(Path.GetTempPath(), $"selvinia-bus{n}-{Guid.NewGuid():N}");
+            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={_bus}") { UseShellExecute = false })!;
+            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(_bus)); i++) Thread.Sleep(50);
+            Slave = new Slave(_bus);
             foreach (var (id, product) in stations) Slave.Add(id, product);
         }
 
@@ -40,7 +41,9 @@ namespace SelviNia.Tests
             Slave.Dispose();
             if (!_socat.HasExited) _socat.Kill();
             _socat.WaitForExit(2000);
-            for (int i = 0; i < 40 && File.Exists(Port); i++) Thread.Sleep(50);
+            // Killed, socat leaves its links behind.
+            File.Delete(Port);
+            File.Delete(_bus);
         }
     }
 
