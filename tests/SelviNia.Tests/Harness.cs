@@ -62,7 +62,11 @@ namespace SelviNia.Tests
                     {
                         try { await script(form); }
                         catch (Exception e) { error = e; }
+                        // Closed from the outer loop, once any message box or dialog loop the script
+                        // ended in has returned.
+                        await Task.Delay(300);
                         foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close();
+                        Application.ExitThread();
                     };
                     Application.Run(form);
                 }
