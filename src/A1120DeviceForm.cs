@@ -446,7 +446,6 @@ namespace SelviNia
             root.Controls.Add(tbCommSafety, 1, 7);
 
             // Row8 buttons
-            root.Controls.Add(new Label { Text = "", AutoSize = true }, 0, 8);
             var btns = new FlowLayoutPanel
             {
                 AutoSize = true,
