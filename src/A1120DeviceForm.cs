@@ -595,7 +595,7 @@ namespace SelviNia
                     Minimum = -100.0m,
                     Maximum = 100.0m,
                 }; 
-                nudOffs[i].TextAlign = HorizontalAlignment.Right; 
+                nudOffs[i].TextAlign = HorizontalAlignment.Left; 
                 nudOffs[i].Width = 110;
             }
             
