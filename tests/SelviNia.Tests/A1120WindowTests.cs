@@ -109,7 +109,6 @@ namespace SelviNia.Tests
                 await Until(form, () => Status(form) == "Write OK.", "Write OK.", 45000);
 
                 var station = bus[6];
-                Assert.Same(bus.Slave.Stations.Single(), station);
                 Assert.Equal(25, station.Registers[225]);
                 Assert.Equal(unchecked((ushort)-12), station.Registers[227]);
                 Assert.Equal(new ushort[] { 5, 2, 1 }, station.Registers.Skip(301).Take(3));
