@@ -446,7 +446,6 @@ namespace SelviNia
             root.Controls.Add(tbCommSafety, 1, 7);
 
             // Row8 buttons
-            root.Controls.Add(new Label { Text = "", AutoSize = true }, 0, 8);
             var btns = new FlowLayoutPanel
             {
                 AutoSize = true,
@@ -596,7 +595,7 @@ namespace SelviNia
                     Minimum = -100.0m,
                     Maximum = 100.0m,
                 }; 
-                nudOffs[i].TextAlign = HorizontalAlignment.Right; 
+                nudOffs[i].TextAlign = HorizontalAlignment.Left; 
                 nudOffs[i].Width = 110;
             }
             
