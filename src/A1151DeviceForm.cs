@@ -566,9 +566,6 @@ namespace SelviNia
             var tbCommSafety = this.tbCommSafety = new TextBox { Width = 240, ReadOnly = true, Text = "DI-only" };
             t.Controls.Add(tbCommSafety, 1, 7);
 
-            // spacer
-            t.Controls.Add(new Label { Text = "", AutoSize = true }, 0, 8);
-
             var btnBar = new FlowLayoutPanel
             {
                 AutoSize = true,
