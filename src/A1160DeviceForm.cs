@@ -638,9 +638,6 @@ namespace SelviNia
             tbCommSafety = new TextBox { Width = 240, ReadOnly = true, Text = "N/A" };
             layout.Controls.Add(tbCommSafety, 1, 7);
 
-            // Empty spacer for row 8
-            layout.Controls.Add(new Label { Text = "", AutoSize = true }, 0, 8);
-
             // Action buttons (Restore / Update / Back)
             var actions = new FlowLayoutPanel
             {
@@ -659,8 +656,7 @@ namespace SelviNia
             actions.Controls.Add(btnCommRestore);
             actions.Controls.Add(btnCommUpdate);
             actions.Controls.Add(btnBack);
-            // Placing the panel in column 0 puts it in the same cell as the spacer label, which
-            // SetColumnSpan then widens across the grid.
+            // SetColumnSpan widens the panel in row 8 across the grid.
             layout.Controls.Add(actions, 0, 8);
             layout.SetColumnSpan(actions, 2);
 
