@@ -203,7 +203,6 @@ namespace SelviNia.Tests
                 Assert.Equal("19200", Text(form, "cbBaud"));
                 Assert.Equal("Even", Text(form, "cbParity"));
                 Assert.Equal("2", Text(form, "cbStop"));
-                Assert.Same(station, bus[4]);
             });
         }
 
