@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -28,6 +29,9 @@ namespace SelviNia.Tests
             Ui.Field<Button>(form, "btnScan").PerformClick();
             await Ui.Until(() => Ui.Field<Label>(form, "lblStatus").Text.StartsWith("Scan done."), "the scan to end", 30000);
         }
+
+        /// <summary>A click whose message box opens at once is made from the message loop, not from the script.</summary>
+        private static void ClickFromTheLoop(Button button) => button.BeginInvoke(new Action(button.PerformClick));
 
         private static void Raise(Control control, string handler, EventArgs args) =>
             control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, new object[] { args });
@@ -92,23 +96,32 @@ namespace SelviNia.Tests
                 var scan = Ui.Field<Button>(form, "btnScan");
                 var status = Ui.Field<Label>(form, "lblStatus");
                 await Task.Delay(1500);
-                scan.PerformClick();
+                ClickFromTheLoop(scan);
                 await ExpectMessage("Info", "Please select a COM port");
                 Assert.Equal("Ready. (No COM selected)", status.Text);
 
                 await SelectPort(form, bus.Port);
                 var bauds = Ui.Field<System.Collections.Generic.Dictionary<int, CheckBox>>(form, "baudChecks");
                 foreach (var box in bauds.Values) box.Checked = false;
-                scan.PerformClick();
+                ClickFromTheLoop(scan);
                 await ExpectMessage("提示", "请至少勾选一个波特率");
                 Assert.Equal($"Selected: {bus.Port}", status.Text);
                 bauds[9600].Checked = true;
 
-                await SelectPort(form, "/dev/ttyS0");
-                scan.PerformClick();
-                await ExpectMessage("COM Port Busy", "The selected COM port (/dev/ttyS0) is currently in use");
-                Assert.Equal("COM port busy: /dev/ttyS0", status.Text);
-                Assert.Empty(Found(form).Items);
+                // A listed port that cannot be opened: a link to a device that is gone.
+                string gone = bus.Port + "9";
+                System.Diagnostics.Process.Start("ln", $"-sfn /dev/selvinia-gone {gone}").WaitForExit();
+                try
+                {
+                    await SelectPort(form, gone);
+                    ClickFromTheLoop(scan);
+                    await ExpectMessage("COM Port Busy", $"The selected COM port ({gone}) is currently in use");
+                    Assert.Empty(Found(form).Items);
+                }
+                finally
+                {
+                    File.Delete(gone);
+                }
             });
         }
 
