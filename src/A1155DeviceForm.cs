@@ -462,7 +462,6 @@ namespace SelviNia
             tbCommSafety = new TextBox { Width = 240, ReadOnly = true, Text = "N/A" };
             tbl.Controls.Add(tbCommSafety, 1, 7);
 
-            tbl.Controls.Add(new Label { Text = "", AutoSize = true }, 0, 8);
             var btnRow = new FlowLayoutPanel
             {
                 AutoSize = true,
