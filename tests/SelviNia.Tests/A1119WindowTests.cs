@@ -159,13 +159,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1119"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var tree = F<TreeView>(main, "tvPorts");
-                TreeNode? node = null;
-                await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                    .FirstOrDefault(n => (string)n.Tag == bus.Port)) != null, "the port in the tree");
-                tree.SelectedNode = node;
-                F<Button>(main, "btnAutoConnect").PerformClick();
-                var form = await Ui.Window(f => f is A1119DeviceForm, "the A-1119 window", 30000);
+                var form = await Ui.AutoConnect<A1119DeviceForm>(main, bus.Port);
                 await Ui.Until(() => Status(form) == "Read OK.", "Read OK.", 30000);
                 Assert.False(main.Visible);
                 var port = F<SerialPort>(form, "_port");

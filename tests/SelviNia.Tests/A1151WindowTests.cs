@@ -135,13 +135,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((4, "A-1151"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var tree = F<TreeView>(main, "tvPorts");
-                TreeNode? node = null;
-                await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                    .FirstOrDefault(n => (string)n.Tag == bus.Port)) != null, "the port in the tree");
-                tree.SelectedNode = node;
-                F<Button>(main, "btnAutoConnect").PerformClick();
-                var form = await Ui.Window(f => f is A1151DeviceForm, "the A-1151 window", 30000);
+                var form = await Ui.AutoConnect<A1151DeviceForm>(main, bus.Port);
                 await UntilStatus(form, "Read OK.");
                 Assert.EndsWith("ID=4", form.Text);
                 Assert.False(main.Visible);

@@ -229,13 +229,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1155"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var tree = F<TreeView>(main, "tvPorts");
-                TreeNode? node = null;
-                await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                    .FirstOrDefault(n => (string)n.Tag == bus.Port)) != null, "the port in the tree");
-                tree.SelectedNode = node;
-                F<Button>(main, "btnAutoConnect").PerformClick();
-                var dev = await Ui.Window(f => f is A1155DeviceForm, "the A-1155 window", 30000);
+                var dev = await Ui.AutoConnect<A1155DeviceForm>(main, bus.Port);
                 await StatusIs(dev, "Read OK.");
                 Assert.False(main.Visible);
                 F<Button>(dev, "btnBack").PerformClick();

@@ -212,13 +212,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1160"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var tree = Ui.Field<TreeView>(main, "tvPorts");
-                TreeNode? node = null;
-                await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                    .FirstOrDefault(n => (string)n.Tag == bus.Port)) != null, "the port in the tree");
-                tree.SelectedNode = node;
-                Ui.Field<Button>(main, "btnAutoConnect").PerformClick();
-                var form = await Ui.Window(f => f is A1160DeviceForm, "the A-1160 window");
+                var form = await Ui.AutoConnect<A1160DeviceForm>(main, bus.Port);
                 await Status(form, "Read OK.");
                 Assert.False(main.Visible);
                 await Click(form, "btnBack");

@@ -113,6 +113,25 @@ namespace SelviNia.Tests
             return found!;
         }
 
+        /// <summary>Selects the port's node in the main window's tree, once the tree lists it.</summary>
+        public static async Task<TreeNode> SelectPort(Form1 main, string port)
+        {
+            var tree = Field<TreeView>(main, "tvPorts");
+            TreeNode? node = null;
+            await Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
+                .FirstOrDefault(n => (string)n.Tag == port)) != null, "the port in the tree");
+            tree.SelectedNode = node;
+            return node!;
+        }
+
+        /// <summary>Selects the port and clicks Auto Connect, as a user does; the model window once it shows.</summary>
+        public static async Task<TForm> AutoConnect<TForm>(Form1 main, string port) where TForm : Form
+        {
+            await SelectPort(main, port);
+            Field<Button>(main, "btnAutoConnect").PerformClick();
+            return (TForm)await Window(f => f is TForm, typeof(TForm).Name, 30000);
+        }
+
         /// <summary>The text of Mono's open message box, and its title.</summary>
         public static async Task<(string text, string caption)> MessageBox(int timeoutMs = 15000)
         {

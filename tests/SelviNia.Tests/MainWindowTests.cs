@@ -10,16 +10,6 @@ namespace SelviNia.Tests
 {
     public class MainWindowTests
     {
-        private static async Task<TreeNode> SelectPort(Form1 form, string port)
-        {
-            var tree = Ui.Field<TreeView>(form, "tvPorts");
-            TreeNode? node = null;
-            await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                .FirstOrDefault(n => (string)n.Tag == port)) != null, "the port in the tree");
-            tree.SelectedNode = node;
-            return node!;
-        }
-
         private static ListView Found(Form1 form) => Ui.Field<ListView>(form, "lvFound");
 
         private static async Task Scan(Form1 form, int from, int to)
@@ -61,7 +51,7 @@ namespace SelviNia.Tests
             using var bus = new Bus();
             Ui.Run(() => new Form1(), async form =>
             {
-                var node = await SelectPort(form, bus.Port);
+                var node = await Ui.SelectPort(form, bus.Port);
                 Assert.Equal(bus.Port, node.Text);
                 await Ui.Until(() => Ui.Field<Label>(form, "lblStatus").Text == $"Selected: {bus.Port}", "the selected port in the status");
                 await Task.Delay(1500);
@@ -75,7 +65,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1155"), (3, "A-1160"));
             Ui.Run(() => new Form1(), async form =>
             {
-                await SelectPort(form, bus.Port);
+                await Ui.SelectPort(form, bus.Port);
                 foreach (var (from, to) in new[] { (1, 5), (5, 1) })
                 {
                     await Scan(form, from, to);
@@ -100,7 +90,7 @@ namespace SelviNia.Tests
                 await ExpectMessage("Info", "Please select a COM port");
                 Assert.Equal("Ready. (No COM selected)", status.Text);
 
-                await SelectPort(form, bus.Port);
+                await Ui.SelectPort(form, bus.Port);
                 var bauds = Ui.Field<System.Collections.Generic.Dictionary<int, CheckBox>>(form, "baudChecks");
                 foreach (var box in bauds.Values) box.Checked = false;
                 ClickFromTheLoop(scan);
@@ -113,7 +103,7 @@ namespace SelviNia.Tests
                 System.Diagnostics.Process.Start("ln", $"-sfn /dev/selvinia-gone {gone}").WaitForExit();
                 try
                 {
-                    await SelectPort(form, gone);
+                    await Ui.SelectPort(form, gone);
                     ClickFromTheLoop(scan);
                     await ExpectMessage("COM Port Busy", $"The selected COM port ({gone}) is currently in use");
                     Assert.Empty(Found(form).Items);
@@ -131,7 +121,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1155"), (3, "A-1160"));
             Ui.Run(() => new Form1(), async form =>
             {
-                await SelectPort(form, bus.Port);
+                await Ui.SelectPort(form, bus.Port);
                 await Scan(form, 1, 5);
                 Ui.Field<Button>(form, "btnConnect").PerformClick();
                 await OpenedThenBack(typeof(A1155DeviceForm), 1);
@@ -155,18 +145,18 @@ namespace SelviNia.Tests
             using var bus = new Bus((9, "A-1151"));
             Ui.Run(() => new Form1(), async form =>
             {
-                var node = await SelectPort(form, bus.Port);
+                var node = await Ui.SelectPort(form, bus.Port);
                 Ui.Field<Button>(form, "btnAutoConnect").PerformClick();
                 await OpenedThenBack(typeof(A1151DeviceForm), 9);
 
                 await Ui.Until(() => form.Visible && Ui.Field<TreeView>(form, "tvPorts").Enabled, "the main window back");
-                node = await SelectPort(form, bus.Port);
+                node = await Ui.SelectPort(form, bus.Port);
                 Raise(Ui.Field<TreeView>(form, "tvPorts"), "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0));
                 await OpenedThenBack(typeof(A1151DeviceForm), 9);
 
                 await Ui.Until(() => form.Visible && Ui.Field<TreeView>(form, "tvPorts").Enabled, "the main window back");
                 bus.Slave.Silent = true;
-                await SelectPort(form, bus.Port);
+                await Ui.SelectPort(form, bus.Port);
                 Ui.Field<Button>(form, "btnAutoConnect").PerformClick();
                 await ExpectMessage("Connection Failed", "Connection failed");
             });
@@ -178,7 +168,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1155"));
             Ui.Run(() => new Form1(), async form =>
             {
-                await SelectPort(form, bus.Port);
+                await Ui.SelectPort(form, bus.Port);
                 await Scan(form, 1, 2);
                 Ui.Field<Button>(form, "btnConnect").PerformClick();
                 var device = await Ui.Window(f => f is A1155DeviceForm, "the model window", 30000);
