@@ -57,6 +57,11 @@ namespace SelviNia.Tests
             {
                 try
                 {
+                    // Mono's WindowsFormsSynchronizationContext posts every await's continuation to one
+                    // static control, made on the first UI thread: give it one of this thread.
+                    var anchor = new Control();
+                    anchor.CreateControl();
+                    typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, anchor);
                     var form = create();
                     form.Shown += async (_, __) =>
                     {
