@@ -25,16 +25,10 @@ namespace SelviNia.Tests
             });
         }
 
-        /// <summary>Selects the bus port in Form1's tree and clicks Auto Connect; returns the model window once "Read OK." shows.</summary>
-        private static async Task<Form> AutoConnect(Form1 main, Bus bus, Func<Form, bool> match)
+        /// <summary>Auto Connects from Form1 as a user does; returns the model window once "Read OK." shows.</summary>
+        private static async Task<TForm> AutoConnect<TForm>(Form1 main, Bus bus) where TForm : Form
         {
-            var tree = F<TreeView>(main, "tvPorts");
-            TreeNode? node = null;
-            await Ui.Until(() => (node = tree.Nodes.Cast<TreeNode>().SelectMany(r => r.Nodes.Cast<TreeNode>())
-                .FirstOrDefault(n => (string)n.Tag == bus.Port)) != null, "the port in the tree");
-            tree.SelectedNode = node;
-            F<Button>(main, "btnAutoConnect").PerformClick();
-            var dev = await Ui.Window(match, "the model window", 30000);
+            var dev = await Ui.AutoConnect<TForm>(main, bus.Port);
             await Status(dev, "Read OK.");
             return dev;
         }
@@ -276,7 +270,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((1, "A-1112"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var dev = await AutoConnect(main, bus, f => f is A1112DeviceForm);
+                var dev = await AutoConnect<A1112DeviceForm>(main, bus);
                 Assert.False(main.Visible);
                 await Click(dev, "btnBack");
                 await Ui.Until(() => dev.IsDisposed && main.Visible, "the main window back");
@@ -290,7 +284,7 @@ namespace SelviNia.Tests
             using var bus = new Bus((3, "A-1110"));
             Ui.Run(() => new Form1(), async main =>
             {
-                var dev = await AutoConnect(main, bus, f => f is A1112DeviceForm);
+                var dev = await AutoConnect<A1112DeviceForm>(main, bus);
                 Assert.IsType<A1110DeviceForm>(dev);
                 Assert.Equal($"Utility - A-1110 ({bus.Port})  ID=3", dev.Text);
                 Assert.Equal("A-1110", Text(dev, "tbProduct"));

@@ -67,10 +67,15 @@ namespace SelviNia.Tests
                     {
                         try { await script(form); }
                         catch (Exception e) { error = e; }
-                        // Closed from the outer loop, once any message box or dialog loop the script
-                        // ended in has returned.
+                        // The topmost window (a message box or a model window in its modal loop) is
+                        // closed first, and each next one from the loop outside it.
+                        for (int i = 0; i < 20 && Application.OpenForms.Count > 1; i++)
+                        {
+                            await Task.Delay(300);
+                            Application.OpenForms[Application.OpenForms.Count - 1].Close();
+                        }
                         await Task.Delay(300);
-                        foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close();
+                        form.Close();
                         Application.ExitThread();
                     };
                     Application.Run(form);
