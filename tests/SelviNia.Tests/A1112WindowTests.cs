@@ -14,16 +14,7 @@ namespace SelviNia.Tests
         private const int TimeoutMs = 1000;
 
         /// <summary>Opens the window on station 1 as Form1 does and runs the script once "Read OK." shows.</summary>
-        private static void Open(Bus bus, Func<A1112DeviceForm, Task> script)
-        {
-            using var port = new SerialPort(bus.Port, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = TimeoutMs, WriteTimeout = TimeoutMs };
-            port.Open();
-            Ui.Run(() => new A1112DeviceForm(port, bus.Port, 1, 9600, Parity.None, StopBits.One, TimeoutMs, "A-1112"), async form =>
-            {
-                await Status(form, "Read OK.");
-                await script(form);
-            });
-        }
+        private static void Open(Bus bus, Func<A1112DeviceForm, Task> script) => Ui.RunModel(bus, 1, "A-1112", TimeoutMs, script);
 
         /// <summary>Auto Connects from Form1 as a user does; returns the model window once "Read OK." shows.</summary>
         private static async Task<TForm> AutoConnect<TForm>(Form1 main, Bus bus) where TForm : Form

@@ -13,16 +13,8 @@ namespace SelviNia.Tests
     public class A1119WindowTests
     {
         /// <summary>Opens the window on station id as Form1 does, and runs the script once "Read OK." shows.</summary>
-        private static void Open(Bus bus, int id, Func<A1119DeviceForm, Task> script)
-        {
-            using var port = new SerialPort(bus.Port, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 250, WriteTimeout = 250 };
-            port.Open();
-            Ui.Run(() => new A1119DeviceForm(port, bus.Port, id, 9600, Parity.None, StopBits.One, 250, "A-1119"), async form =>
-            {
-                await Ui.Until(() => Status(form) == "Read OK.", "Read OK.", 30000);
-                await script(form);
-            });
-        }
+        private static void Open(Bus bus, int id, Func<A1119DeviceForm, Task> script) =>
+            Ui.RunModel(bus, id, "A-1119", 250, script, waitMs: 30000);
 
         private static T F<T>(Form form, string name) => Ui.Field<T>(form, name);
         private static string Status(Form form) => F<Label>(form, "lblStatus").Text;

@@ -32,16 +32,10 @@ namespace SelviNia.Tests
         /// <summary>Opens the window as Form1 does, on an open port, and waits for its first read.</summary>
         private static void OnWindow(Bus bus, Func<A1155DeviceForm, Task> script, string product = "A-1155", string waitFor = "Read OK.")
         {
-            using var port = new SerialPort(bus.Port, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 250, WriteTimeout = 250 };
-            port.Open();
-            Ui.Run(() => product == "A-1155S"
-                    ? new A1155SDeviceForm(port, bus.Port, 1, 9600, Parity.None, StopBits.One, 250, product)
-                    : new A1155DeviceForm(port, bus.Port, 1, 9600, Parity.None, StopBits.One, 250, product),
-                async form =>
-                {
-                    await StatusIs(form, waitFor);
-                    await script(form);
-                });
+            if (product == "A-1155S")
+                Ui.RunModel<A1155SDeviceForm>(bus, 1, product, 250, script, waitFor);
+            else
+                Ui.RunModel(bus, 1, product, 250, script, waitFor);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -86,6 +87,22 @@ namespace SelviNia.Tests
             thread.Start();
             if (!thread.Join(timeoutMs)) throw new TimeoutException("window script did not finish");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>
+        /// Runs a model window as Form1.OpenDeviceUiAsync makes it (the port open at 9600 8N1, the
+        /// station found), and its script once the status shows waitFor.
+        /// </summary>
+        public static void RunModel<TForm>(Bus bus, int id, string product, int timeoutMs, Func<TForm, Task> script,
+            string waitFor = "Read OK.", int waitMs = 15000) where TForm : Form
+        {
+            using var port = new SerialPort(bus.Port, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = timeoutMs, WriteTimeout = timeoutMs };
+            port.Open();
+            Run(() => (TForm)Activator.CreateInstance(typeof(TForm), port, bus.Port, id, 9600, Parity.None, StopBits.One, timeoutMs, product), async form =>
+            {
+                await Until(() => Field<Label>(form, "lblStatus").Text == waitFor, $"status \"{waitFor}\"", waitMs);
+                await script(form);
+            });
         }
 
         /// <summary>Waits on the UI thread, letting it run, until the condition holds.</summary>
