@@ -86,6 +86,10 @@ namespace SelviNia.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             if (!thread.Join(timeoutMs)) throw new TimeoutException("window script did not finish");
+            // libgdiplus is not safe against finalizers freeing this window's fonts and brushes
+            // while the next test's window draws: let them run now.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -146,11 +150,18 @@ namespace SelviNia.Tests
             return node!;
         }
 
+        /// <summary>
+        /// Clicks from the message loop, not from the script: a handler whose awaits all complete at
+        /// once reaches its message box or model window's modal loop before it returns, and would
+        /// hold the script under that loop.
+        /// </summary>
+        public static void Click(Button button) => button.BeginInvoke(new Action(button.PerformClick));
+
         /// <summary>Selects the port and clicks Auto Connect, as a user does; the model window once it shows.</summary>
         public static async Task<TForm> AutoConnect<TForm>(Form1 main, string port) where TForm : Form
         {
             await SelectPort(main, port);
-            Field<Button>(main, "btnAutoConnect").PerformClick();
+            Click(Field<Button>(main, "btnAutoConnect"));
             return (TForm)await Window(f => f is TForm, typeof(TForm).Name, 30000);
         }
 

@@ -20,11 +20,9 @@ namespace SelviNia.Tests
             await Ui.Until(() => Ui.Field<Label>(form, "lblStatus").Text.StartsWith("Scan done."), "the scan to end", 30000);
         }
 
-        /// <summary>A click whose message box opens at once is made from the message loop, not from the script.</summary>
-        private static void ClickFromTheLoop(Button button) => button.BeginInvoke(new Action(button.PerformClick));
-
-        private static void Raise(Control control, string handler, EventArgs args) =>
-            control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, new object[] { args });
+        /// <summary>Raises a control's event from the message loop, as Ui.Click does.</summary>
+        private static void Raise(Control control, string handler, EventArgs args) => control.BeginInvoke(new Action(() =>
+            control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, new object[] { args })));
 
         /// <summary>Waits for the model window, checks it, then leaves it by its Back button.</summary>
         private static async Task<Form> OpenedThenBack(Type window, int station)
@@ -86,14 +84,14 @@ namespace SelviNia.Tests
                 var scan = Ui.Field<Button>(form, "btnScan");
                 var status = Ui.Field<Label>(form, "lblStatus");
                 await Task.Delay(1500);
-                ClickFromTheLoop(scan);
+                Ui.Click(scan);
                 await ExpectMessage("Info", "Please select a COM port");
                 Assert.Equal("Ready. (No COM selected)", status.Text);
 
                 await Ui.SelectPort(form, bus.Port);
                 var bauds = Ui.Field<System.Collections.Generic.Dictionary<int, CheckBox>>(form, "baudChecks");
                 foreach (var box in bauds.Values) box.Checked = false;
-                ClickFromTheLoop(scan);
+                Ui.Click(scan);
                 await ExpectMessage("提示", "请至少勾选一个波特率");
                 Assert.Equal($"Selected: {bus.Port}", status.Text);
                 bauds[9600].Checked = true;
@@ -104,7 +102,7 @@ namespace SelviNia.Tests
                 try
                 {
                     await Ui.SelectPort(form, gone);
-                    ClickFromTheLoop(scan);
+                    Ui.Click(scan);
                     await ExpectMessage("COM Port Busy", $"The selected COM port ({gone}) is currently in use");
                     Assert.Empty(Found(form).Items);
                 }
@@ -123,7 +121,7 @@ namespace SelviNia.Tests
             {
                 await Ui.SelectPort(form, bus.Port);
                 await Scan(form, 1, 5);
-                Ui.Field<Button>(form, "btnConnect").PerformClick();
+                Ui.Click(Ui.Field<Button>(form, "btnConnect"));
                 await OpenedThenBack(typeof(A1155DeviceForm), 1);
 
                 await Ui.Until(() => form.Visible && Found(form).Enabled, "the main window back");
@@ -133,7 +131,7 @@ namespace SelviNia.Tests
 
                 await Ui.Until(() => form.Visible && Found(form).Enabled, "the main window back");
                 bus.Slave.Silent = true;
-                Ui.Field<Button>(form, "btnConnect").PerformClick();
+                Ui.Click(Ui.Field<Button>(form, "btnConnect"));
                 await ExpectMessage("Connection Failed", "Connection failed");
                 Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is A1160DeviceForm && f.Visible);
             });
@@ -146,7 +144,7 @@ namespace SelviNia.Tests
             Ui.Run(() => new Form1(), async form =>
             {
                 var node = await Ui.SelectPort(form, bus.Port);
-                Ui.Field<Button>(form, "btnAutoConnect").PerformClick();
+                Ui.Click(Ui.Field<Button>(form, "btnAutoConnect"));
                 await OpenedThenBack(typeof(A1151DeviceForm), 9);
 
                 await Ui.Until(() => form.Visible && Ui.Field<TreeView>(form, "tvPorts").Enabled, "the main window back");
@@ -157,7 +155,7 @@ namespace SelviNia.Tests
                 await Ui.Until(() => form.Visible && Ui.Field<TreeView>(form, "tvPorts").Enabled, "the main window back");
                 bus.Slave.Silent = true;
                 await Ui.SelectPort(form, bus.Port);
-                Ui.Field<Button>(form, "btnAutoConnect").PerformClick();
+                Ui.Click(Ui.Field<Button>(form, "btnAutoConnect"));
                 await ExpectMessage("Connection Failed", "Connection failed");
             });
         }
@@ -170,7 +168,7 @@ namespace SelviNia.Tests
             {
                 await Ui.SelectPort(form, bus.Port);
                 await Scan(form, 1, 2);
-                Ui.Field<Button>(form, "btnConnect").PerformClick();
+                Ui.Click(Ui.Field<Button>(form, "btnConnect"));
                 var device = await Ui.Window(f => f is A1155DeviceForm, "the model window", 30000);
                 Assert.False(form.Visible);
                 var port = Ui.Field<System.IO.Ports.SerialPort>(form, "_activePort");
