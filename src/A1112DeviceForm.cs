@@ -1939,8 +1939,13 @@ namespace SelviNia
                 for (int i = 0; i < DO_COUNT; i++) SetButtonState(btnCfsDo[i], doBits[i]);
                 tbCommSafety.Text = cbCfsEnable.Checked ? "Enabled" : "Disabled";
 
-                ResetNoResponse();
-                SetConnState(true);
+                // Only a link that is up is confirmed here; a down one (no answer or a different
+                // product) is left to the poll, which re-checks the product first.
+                if (!_linkDown)
+                {
+                    ResetNoResponse();
+                    SetConnState(true);
+                }
                 if (!noLock) SetBusy(false, "CFS restored.");
             }
             catch (Exception ex)
@@ -2042,8 +2047,12 @@ namespace SelviNia
                 tbPwrAo1.Text = aoReg[1].ToString();
                 for (int i = 0; i < DO_COUNT; i++) SetButtonState(btnPwrDo[i], doBits[i]);
 
-                ResetNoResponse();
-                SetConnState(true);
+                // As in ReadCfsAsync, a down link is left to the poll.
+                if (!_linkDown)
+                {
+                    ResetNoResponse();
+                    SetConnState(true);
+                }
                 if (!noLock) SetBusy(false, "Power-up restored.");
             }
             catch (Exception ex)
@@ -2139,8 +2148,12 @@ namespace SelviNia
                 cbAo0Type.SelectedIndex = ClampIndex(ao[0], cbAo0Type.Items.Count);
                 cbAo1Type.SelectedIndex = ClampIndex(ao[1], cbAo1Type.Items.Count);
 
-                ResetNoResponse();
-                SetConnState(true);
+                // As in ReadCfsAsync, a down link is left to the poll.
+                if (!_linkDown)
+                {
+                    ResetNoResponse();
+                    SetConnState(true);
+                }
                 if (!noLock) SetBusy(false, "Type codes restored.");
             }
             catch (Exception ex)

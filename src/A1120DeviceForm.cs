@@ -1058,6 +1058,7 @@ namespace SelviNia
             // Reads the temperatures while still holding the same lock, so the table is current as
             // soon as the read completes.
             await PollTempsCoreAsync();
+            if (_linkDown) { SetBusy(false, "Read failed."); return; }
 
             SetBusy(false, "Read OK.");
             SetConnState(true);
@@ -1165,8 +1166,10 @@ namespace SelviNia
                     ResetNoResponse();
                 }
 
-                // 5) read back to refresh UI
+                // 5) read back to refresh UI; a failed read-back has already cleared busy with its
+                // own status.
                 await ReadAllCoreAsync();
+                if (_linkDown) return;
 
                 SetBusy(false, "Write OK.");
                 SetConnState(true);
@@ -1211,6 +1214,7 @@ namespace SelviNia
                 LoadOffsetsToUi(readBack);
 
                 await PollTempsCoreAsync();
+                if (_linkDown) { SetBusy(false, "Read failed."); return; }
 
                 SetBusy(false, "Offsets applied.");
                 SetConnState(true);
@@ -1338,9 +1342,9 @@ namespace SelviNia
             for (int ch = 0; ch < CH_COUNT && ch < offs.Length; ch++)
             {
                 short s = unchecked((short)offs[ch]);
-                // 65521 becomes -15 and then -1.5. A stored value outside ±100.0 makes the
-                // NumericUpDown setter throw, which SafeRunAsync reports as a link-lost status.
-                nudOffs[ch].Value = (decimal)s / 10m;
+                // 65521 becomes -15 and then -1.5. A stored value outside ±100.0 shows clamped to
+                // the editor's range.
+                nudOffs[ch].Value = Math.Max(nudOffs[ch].Minimum, Math.Min(nudOffs[ch].Maximum, (decimal)s / 10m));
             }
         }
 

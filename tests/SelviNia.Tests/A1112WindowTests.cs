@@ -316,6 +316,15 @@ namespace SelviNia.Tests
                 await Status(form, "Detected different product: A-1155 (expected A-1112).");
                 AssertConnected(form, false);
                 Assert.Equal("A-1155", Text(form, "tbProduct"));
+
+                // A Restore that the other device answers leaves the link down: no live data from it.
+                bus[1].Registers[0] = 4321;
+                await Click(form, "btnCfsRestore");
+                await Status(form, "CFS restored.");
+                await Polls();
+                AssertConnected(form, false);
+                Assert.Equal("Detected different product: A-1155 (expected A-1112).", Text(form, "lblStatus"));
+                Assert.NotEqual("4321", Cell(form, 0, 1));
             });
         }
     }

@@ -150,12 +150,14 @@ namespace SelviNia.Tests
             {
                 var station = bus[1];
                 station.Registers[226] = unchecked((ushort)-40);
+                station.Registers[228] = 1500; // 150.0, past the editor's 100.0
                 station.Registers[301] = 9;
                 station.Registers[302] = 1;
                 station.SetText(2020, 12, "SN99");
                 Button(form, "btnRestore").PerformClick();
                 await Until(form, () => Text(form, "tbSerial") == "SN99" && Status(form) == "Read OK.", "the re-read serial");
                 Assert.Equal(-4m, Offsets(form)[1].Value);
+                Assert.Equal(100m, Offsets(form)[3].Value);
                 Assert.Equal("115200", Text(form, "cbBaudIndex"));
                 Assert.Equal("Odd", Text(form, "cbParity"));
                 AssertConnected(form);
