@@ -1332,8 +1332,13 @@ namespace SelviNia
                     return;
                 }
 
-                ResetNoResponse();
-                SetConnState(true);
+                // Only a link that is up is confirmed here; a down one (no answer or a different
+                // product) is left to the poll, which re-checks the product first.
+                if (!_linkDown)
+                {
+                    ResetNoResponse();
+                    SetConnState(true);
+                }
 
                 ushort en = enReg[0];
                 ushort t01 = tReg[0];
@@ -1440,8 +1445,12 @@ namespace SelviNia
                     return;
                 }
 
-                ResetNoResponse();
-                SetConnState(true);
+                // As in ReadCfsAsync, a down link is left to the poll.
+                if (!_linkDown)
+                {
+                    ResetNoResponse();
+                    SetConnState(true);
+                }
 
                 ushort mask = 0;
                 for (int i = 0; i < 16; i++)

@@ -1922,7 +1922,9 @@ namespace SelviNia
                 // The mask is taken from the coil read and shown as hex. The button row shows bits
                 // 0..3.
                 ushort mask = m0.mask;
-                ResetNoResponse();
+                // Only a link that is up is confirmed here; a down one (no answer or a different
+                // product) is left to the poll, which re-checks the product first.
+                if (!_linkDown) ResetNoResponse();
 
                 // UI update
                 cbCfsEnable.Checked = (enRaw != 0);
@@ -2044,7 +2046,8 @@ namespace SelviNia
                     if (!noLock) SetBusy(false, "Read Power-up failed.");
                     return;
                 }
-                ResetNoResponse();
+                // As in ReadCfsAsync, a down link is left to the poll.
+                if (!_linkDown) ResetNoResponse();
                 ushort mask = m0.mask;
 
                 // The text is set first; its TextChanged handler repaints the buttons, and the

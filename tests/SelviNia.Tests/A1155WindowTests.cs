@@ -278,6 +278,15 @@ namespace SelviNia.Tests
                 await StatusIs(form, "Detected different product: A-1160 (expected A-1155).");
                 Assert.Equal("Disconnected", conn.Text);
                 Assert.Equal(Color.Firebrick, conn.ForeColor);
+
+                // A CFS Restore that the other device answers leaves the link down: no live data from it.
+                station.Coils[3] = true;
+                var restore = F<Button>(form, "btnCfsRestore");
+                restore.PerformClick();
+                await Ui.Until(() => restore.Enabled, "the CFS Restore done");
+                await Task.Delay(1000);
+                Assert.Equal("Disconnected", conn.Text);
+                Assert.False(Green(di[3]));
             });
         }
     }

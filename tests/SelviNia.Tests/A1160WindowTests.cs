@@ -237,6 +237,14 @@ namespace SelviNia.Tests
                 AssertConnected(form, false);
                 Assert.Equal("A-1155", Text(form, "tbProduct"));
 
+                // A CFS Restore that the other device answers leaves the link down: no live data from it.
+                bus[1].Coils[3] = true;
+                await Click(form, "btnCfsRestore");
+                await Ui.Until(() => F<Button>(form, "btnCfsRestore").Enabled, "the CFS Restore done");
+                await Task.Delay(1000);
+                AssertConnected(form, false);
+                Assert.DoesNotContain(3, Lit(F<Label[]>(form, "lblDiNow")));
+
                 bus[1].SetText(2000, 8, "A-1160");
                 await Status(form, "Reconnected. Live polling resumed.");
                 AssertConnected(form, true);
