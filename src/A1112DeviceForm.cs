@@ -1884,6 +1884,8 @@ namespace SelviNia
                 {
                     try { if (_port.IsOpen) _port.Close(); } catch { }
                     await Task.Delay(180 + t * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     _port.BaudRate = baud;
                     _port.Parity = parity;
@@ -2692,7 +2694,7 @@ namespace SelviNia
 
         /// <summary>
         /// Forces the flat style on each call so the background color is honored. A new Font is
-        /// built each time to switch between bold and regular.
+        /// built only to switch between bold and regular.
         /// </summary>
         private void SetButtonVisual(Button b, bool on)
         {
@@ -2701,13 +2703,13 @@ namespace SelviNia
             b.FlatAppearance.BorderSize = 1;
             b.FlatAppearance.BorderColor = System.Drawing.SystemColors.ControlDark;
             b.BackColor = on ? Color.LightGreen : System.Drawing.SystemColors.Control;
-            b.Font = new Font(b.Font, on ? FontStyle.Bold : FontStyle.Regular);
+            if (b.Font.Bold != on) b.Font = new Font(b.Font, on ? FontStyle.Bold : FontStyle.Regular);
         }
 
         private void SetLabelVisual(Label l, bool on)
         {
             l.BackColor = on ? Color.LightGreen : System.Drawing.SystemColors.Control;
-            l.Font = new Font(l.Font, on ? FontStyle.Bold : FontStyle.Regular);
+            if (l.Font.Bold != on) l.Font = new Font(l.Font, on ? FontStyle.Bold : FontStyle.Regular);
         }
 
         private void UpdateStationHex()
@@ -2852,13 +2854,13 @@ namespace SelviNia
                     sp.Write(req, 0, req.Length);
 
                     // Reads the header byte by byte. The byte count then decides how many payload
-                    // and CRC bytes to read.
+                    // and CRC bytes to read; an exception reply has only its CRC left.
                     int addr = sp.ReadByte();
                     int fc = sp.ReadByte();
                     int bc = sp.ReadByte();
                     if (addr < 0 || fc < 0 || bc < 0) return null;
 
-                    int total = bc + 2;
+                    int total = (fc & 0x80) != 0 ? 2 : bc + 2;
                     byte[] resp = new byte[3 + total];
                     resp[0] = (byte)addr; resp[1] = (byte)fc; resp[2] = (byte)bc;
                     if (!ReadExact(sp, resp, 3, total)) return null;
@@ -2917,7 +2919,8 @@ namespace SelviNia
                     int bc = sp.ReadByte();
                     if (addr < 0 || fc < 0 || bc < 0) return null;
 
-                    int total = bc + 2;
+                    // An exception reply has only its CRC left.
+                    int total = (fc & 0x80) != 0 ? 2 : bc + 2;
                     byte[] resp = new byte[3 + total];
                     resp[0] = (byte)addr;
                     resp[1] = (byte)fc;

@@ -1159,9 +1159,11 @@ namespace SelviNia
                 tbCommSafety.Text = "N/A";
 
                 // SetBusy(false) restarts the poll timer when one exists. During the Shown read
-                // the timer is still null, and StartPolling creates it afterwards.
-                SetBusy(false, "Read OK.");
-                SetConnState(true);
+                // the timer is still null, and StartPolling creates it afterwards. A failed
+                // identity or offset read gives "Read failed." and leaves the indicator as is.
+                bool readOk = prodRegs != null && verRegs != null && serialRegs != null && _noRespStreak == 0;
+                SetBusy(false, readOk ? "Read OK." : "Read failed.");
+                if (readOk) SetConnState(true);
             }
             catch (Exception ex)
             {
@@ -1370,8 +1372,8 @@ namespace SelviNia
         /// <summary>
         /// Each attempt closes the port, waits 180 + 120·attempt ms (180, 300, 420), applies the
         /// settings and the timeout, opens, waits 120 ms and clears both buffers. An exception
-        /// waits 250 + 200·attempt ms before the next try, and false is returned only after every
-        /// try has failed.
+        /// waits 250 + 200·attempt ms before the next try, and false is returned after every try
+        /// has failed, or once the window is closing.
         /// </summary>
         private async Task<bool> ReopenWithSettingsAsync(int baud, Parity parity, StopBits stopBits, int tries = 3)
         {
@@ -1384,6 +1386,8 @@ namespace SelviNia
 
                     // หน่วงให้พอร์ต OS / driver / USB-RS485 settle
                     await Task.Delay(180 + attempt * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     // Line settings are assigned while the port is closed, before Open.
                     _port.BaudRate = baud;
@@ -1622,16 +1626,16 @@ namespace SelviNia
                 // Bit test per input; _diState4 = 0b0101 lights DI 0 and DI 2.
                 bool on = (_diState4 & (1 << i)) != 0;
                 lblDiNow[i].BackColor = on ? Color.LightGreen : SystemColors.Control;
-                // A new Font is built from the current one on every refresh to switch between bold
-                // and regular.
-                lblDiNow[i].Font = new Font(lblDiNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
+                // A new Font is built from the current one only to switch between bold and
+                // regular.
+                if (lblDiNow[i].Font.Bold != on) lblDiNow[i].Font = new Font(lblDiNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
             }
 
             for (int i = 0; i < AI_COUNT; i++)
             {
                 bool on = _aiOnlineState[i]; // true=Online
                 lblAiOnlineNow[i].BackColor = on ? Color.LightGreen : Color.MistyRose;
-                lblAiOnlineNow[i].Font = new Font(lblAiOnlineNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
+                if (lblAiOnlineNow[i].Font.Bold != on) lblAiOnlineNow[i].Font = new Font(lblAiOnlineNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
             }
 
             // Right table online column
@@ -1640,7 +1644,7 @@ namespace SelviNia
                 bool online = _aiOnlineState[i];
                 lblAiOnline[i].Text = online ? "Online" : "Offline";
                 lblAiOnline[i].BackColor = online ? Color.LightGreen : Color.MistyRose;
-                lblAiOnline[i].Font = new Font(lblAiOnline[i].Font, online ? FontStyle.Bold : FontStyle.Regular);
+                if (lblAiOnline[i].Font.Bold != online) lblAiOnline[i].Font = new Font(lblAiOnline[i].Font, online ? FontStyle.Bold : FontStyle.Regular);
 
                 // The first column shows the raw register value with an mA suffix. The next two
                 // divide by 10 and 100, e.g. 123 → 12.3 mA and 4567 → 45.67 %.
@@ -1780,14 +1784,15 @@ namespace SelviNia
                     sp.Write(req, 0, req.Length);
 
                     // The third byte is taken as the byte count; for 72 registers it is 144, so
-                    // the whole reply is 3 + 144 + 2 = 149 bytes.
+                    // the whole reply is 3 + 144 + 2 = 149 bytes. An exception reply has only its
+                    // CRC left.
                     int b1 = sp.ReadByte();
                     int b2 = sp.ReadByte();
                     int b3 = sp.ReadByte();
                     if (b1 < 0 || b2 < 0 || b3 < 0) return null;
 
                     int byteCount = b3;
-                    int remaining = byteCount + 2;
+                    int remaining = (b2 & 0x80) != 0 ? 2 : byteCount + 2;
 
                     byte[] resp = new byte[3 + remaining];
                     resp[0] = (byte)b1;
@@ -1963,7 +1968,8 @@ namespace SelviNia
                     int byteCount = sp.ReadByte();
                     if (b1 < 0 || b2 < 0 || byteCount < 0) return null;
 
-                    int remaining = byteCount + 2;
+                    // An exception reply has only its CRC left.
+                    int remaining = (b2 & 0x80) != 0 ? 2 : byteCount + 2;
 
                     byte[] resp = new byte[3 + remaining];
                     resp[0] = (byte)b1;

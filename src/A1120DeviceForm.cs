@@ -1226,7 +1226,7 @@ namespace SelviNia
         /// Attempt i closes the port and waits 180+120i ms (180, 300, 420), then applies the
         /// settings and timeout, opens the port, waits 120 ms and clears the buffers. On an
         /// exception it waits 250+200i ms (250, 450, 650) before the next attempt, and returns
-        /// false after all attempts fail.
+        /// false after all attempts fail, or once the window is closing.
         /// </summary>
         private async Task<bool> ReopenWithSettingsAsync(int baud, Parity parity, StopBits stopBits, int tries = 3)
         {
@@ -1236,6 +1236,8 @@ namespace SelviNia
                 {
                     try { if (_port.IsOpen) _port.Close(); } catch { }
                     await Task.Delay(180 + i * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     _port.BaudRate = baud;
                     _port.Parity = parity;

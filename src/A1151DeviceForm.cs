@@ -1093,6 +1093,8 @@ namespace SelviNia
                     // port is opened.
                     try { if (_port.IsOpen) _port.Close(); } catch { }
                     await Task.Delay(180 + t * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     _port.BaudRate = baud;
                     _port.Parity = parity;
@@ -1316,8 +1318,9 @@ namespace SelviNia
                 bool high = (_diState16 & (1 << i)) != 0;
                 var l = lblDiNow[i];
                 l.BackColor = high ? Color.LightGreen : SystemColors.Control;
-                // A new Font is created on every repaint; a lit input shows bold on light green.
-                l.Font = new Font(l.Font, high ? FontStyle.Bold : FontStyle.Regular);
+                // A new Font is created only when the state changes; a lit input shows bold on
+                // light green.
+                if (l.Font.Bold != high) l.Font = new Font(l.Font, high ? FontStyle.Bold : FontStyle.Regular);
             }
         }
         private void SetBusy(bool busy, string status)
@@ -1442,12 +1445,12 @@ namespace SelviNia
 
                     // The three header bytes come first, because the byte count in the third one
                     // sets how much follows. For qty 8, bc is 16, so 18 more bytes are read for a
-                    // 21-byte frame.
+                    // 21-byte frame; an exception reply has only its CRC left.
                     int b1 = sp.ReadByte(); if (b1 < 0) return null;
                     int b2 = sp.ReadByte(); if (b2 < 0) return null;
                     int bc = sp.ReadByte(); if (bc < 0) return null;
 
-                    int toRead = bc + 2;
+                    int toRead = (b2 & 0x80) != 0 ? 2 : bc + 2;
                     var data = new byte[3 + toRead];
                     data[0] = (byte)b1; data[1] = (byte)b2; data[2] = (byte)bc;
                     if (!ReadExact(sp, data, 3, toRead)) return null;
@@ -1508,7 +1511,8 @@ namespace SelviNia
                     int b2 = sp.ReadByte(); if (b2 < 0) return null;
                     int bc = sp.ReadByte(); if (bc < 0) return null;
 
-                    int toRead = bc + 2;
+                    // An exception reply has only its CRC left.
+                    int toRead = (b2 & 0x80) != 0 ? 2 : bc + 2;
                     var data = new byte[3 + toRead];
                     data[0] = (byte)b1; data[1] = (byte)b2; data[2] = (byte)bc;
                     if (!ReadExact(sp, data, 3, toRead)) return null;

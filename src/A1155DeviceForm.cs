@@ -1134,6 +1134,8 @@ namespace SelviNia
                 {
                     try { if (_port.IsOpen) _port.Close(); } catch { }
                     await Task.Delay(180 + t * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     _port.BaudRate = baud;
                     _port.Parity = parity;
@@ -1551,7 +1553,7 @@ namespace SelviNia
             {
                 bool on = ((_doState8 >> i) & 1) != 0;
                 btnDoNow[i].BackColor = on ? Color.LightGreen : SystemColors.Control;
-                btnDoNow[i].Font = new Font(
+                if (btnDoNow[i].Font.Bold != on) btnDoNow[i].Font = new Font(
                     btnDoNow[i].Font,
                     on ? FontStyle.Bold : FontStyle.Regular
                 );
@@ -1561,7 +1563,7 @@ namespace SelviNia
             {
                 bool on = ((_diState8 >> i) & 1) != 0;
                 lblDiNow[i].BackColor = on ? Color.LightGreen : SystemColors.Control;
-                lblDiNow[i].Font = new Font(
+                if (lblDiNow[i].Font.Bold != on) lblDiNow[i].Font = new Font(
                     lblDiNow[i].Font,
                     on ? FontStyle.Bold : FontStyle.Regular
                 );
@@ -1695,7 +1697,7 @@ namespace SelviNia
                     int b2 = sp.ReadByte();
                     if (b0 < 0 || b1 < 0 || b2 < 0) return null;
 
-                    int remaining = b2 + 2; // data + crc
+                    int remaining = (b1 & 0x80) != 0 ? 2 : b2 + 2; // data + crc, or an exception reply's crc
                     byte[] hdr = new byte[3 + remaining];
                     hdr[0] = (byte)b0;
                     hdr[1] = (byte)b1;
@@ -1851,7 +1853,7 @@ namespace SelviNia
                     int b2 = sp.ReadByte();
                     if (b0 < 0 || b1 < 0 || b2 < 0) return null;
 
-                    int remaining = b2 + 2; // data + crc
+                    int remaining = (b1 & 0x80) != 0 ? 2 : b2 + 2; // data + crc, or an exception reply's crc
                     byte[] hdr = new byte[3 + remaining];
                     hdr[0] = (byte)b0;
                     hdr[1] = (byte)b1;

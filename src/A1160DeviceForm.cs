@@ -1532,10 +1532,11 @@ namespace SelviNia
                 await ReadCfsAsync(true);
                 await ReadPwrAsync(true);
 
-                // This is reached even if identity or the mask reads failed. The status then says
-                // Read OK while the label beside it may say Disconnected.
-                SetBusy(false, "Read OK.");
-                SetConnState(true);
+                // This is reached even if identity or the mask reads failed; the status then says
+                // "Read failed." and the label is left as those reads set it.
+                bool readOk = !_linkDown && prodRegs != null && verRegs != null && serialRegs != null;
+                SetBusy(false, readOk ? "Read OK." : "Read failed.");
+                if (readOk) SetConnState(true);
             }
             catch (Exception ex)
             {
@@ -1603,6 +1604,8 @@ namespace SelviNia
                     // Give the OS and the firmware time to settle the UART restart
                     // before we claim the COM port again.
                     await Task.Delay(180 + attempt * 120);
+                    // A window closed meanwhile keeps its port closed.
+                    if (_closing) return false;
 
                     // The new settings are set only while the port is closed, so the next Open
                     // starts the UART at those settings.
@@ -2156,7 +2159,7 @@ namespace SelviNia
                 // DO bits beyond 3 are never painted; only coils 16..19 have buttons.
                 bool on = (_doState & (1 << i)) != 0;
                 btnDoNow[i].BackColor = on ? Color.LightGreen : SystemColors.Control;
-                btnDoNow[i].Font = new Font(btnDoNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
+                if (btnDoNow[i].Font.Bold != on) btnDoNow[i].Font = new Font(btnDoNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
             }
 
             // DI colors
@@ -2165,7 +2168,7 @@ namespace SelviNia
                 // _diState8 = 0x81 lights DI0 and DI7.
                 bool on = (_diState8 & (1 << i)) != 0;
                 lblDiNow[i].BackColor = on ? Color.LightGreen : SystemColors.Control;
-                lblDiNow[i].Font = new Font(lblDiNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
+                if (lblDiNow[i].Font.Bold != on) lblDiNow[i].Font = new Font(lblDiNow[i].Font, on ? FontStyle.Bold : FontStyle.Regular);
             }
         }
 

@@ -991,7 +991,10 @@ namespace SelviNia
                 // The probe port is already disposed at this point, so the COM can be reopened at
                 // the found rate for the long-lived session.
                 _activePort = CreateSerialPort(com, found.baud, parity, stopBits, timeout);
-                _activePort.Open();
+                // The port can be lost between the probe and this open (unplugged, or taken by
+                // another program).
+                try { _activePort.Open(); }
+                catch (Exception ex) { Disconnect(); MessageBox.Show("Connection failed: " + ex.Message, "Connection Failed", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 // Clears bytes left over from probing so the device window starts with empty
                 // buffers.
                 _activePort.DiscardInBuffer();
@@ -1184,7 +1187,9 @@ namespace SelviNia
                 Disconnect();
 
                 _activePort = CreateSerialPort(fd.Com, fd.Baud, fd.Parity, fd.StopBits, GetTimeoutMs());
-                _activePort.Open();
+                // As in ConnectSingleAsync, the port can be lost since the test read.
+                try { _activePort.Open(); }
+                catch (Exception ex) { Disconnect(); MessageBox.Show("Connection failed: " + ex.Message, "Connection Failed", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 _activePort.DiscardInBuffer();
                 _activePort.DiscardOutBuffer();
 
