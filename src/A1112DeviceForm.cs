@@ -1649,8 +1649,10 @@ namespace SelviNia
                 var live = await Task.Run(() => ReadLiveSnapshot());
                 if (live.Ok) ApplyLiveSnapshot(live);
 
-                SetBusy(false, "Read OK.");
-                SetConnState(true);
+                // A failed settings read has marked the link down: "Read failed." and the label
+                // as that read set it.
+                SetBusy(false, _linkDown ? "Read failed." : "Read OK.");
+                if (!_linkDown) SetConnState(true);
             }
             catch (Exception ex)
             {

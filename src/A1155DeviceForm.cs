@@ -1074,8 +1074,11 @@ namespace SelviNia
 
                 tbCommSafety.Text = cbCfsEnable.Checked ? "Enabled" : "Disabled";
 
-                SetBusy(false, "Read OK.");
-                SetConnState(true);
+                // A failed identity or mask read gives "Read failed." and leaves the label as
+                // that read set it.
+                bool readOk = !_linkDown && prodRegs != null && verRegs != null && serialRegs != null;
+                SetBusy(false, readOk ? "Read OK." : "Read failed.");
+                if (readOk) SetConnState(true);
             }
             catch (Exception ex)
             {
