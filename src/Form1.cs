@@ -23,7 +23,7 @@ namespace SelviNia
 {
     public partial class Form1 : Form
     {
-        // === V14：左窗口不再固定像素宽，而是按比例计算 Ports 宽度
+        // 左窗口不固定像素宽，而是按比例计算 Ports 宽度
         private const float LEFT_PORTS_RATIO = 0.23f;
         /// <summary>
         /// Share of the inner splitter width given to the settings column, e.g. 918 px gives
@@ -139,7 +139,7 @@ namespace SelviNia
             BuildUi();
             WireEvents();
 
-            // === V17 NO COLUMNWIDTH ANIMATION: 首次显示/DPI变化后强制右侧列表刷新列宽
+            // 首次显示/DPI变化后强制右侧列表刷新列宽
             Shown += (_, __) =>
             {
                 // 首次用户真正能看到 UI 时做几次“回合刷新”
@@ -225,7 +225,7 @@ namespace SelviNia
             MinimumSize = new Size(Math.Max(900, minW), Math.Max(650, minH));
         }
 
-        // === V17: ListView 调整后强制显示新列宽，消除横向滚动条
+        // ListView 调整后强制显示新列宽，消除横向滚动条
         private void AdjustFoundColumnWidth()
         {
             // Early returns let this be queued freely from resize, Shown and handle events,
@@ -251,7 +251,7 @@ namespace SelviNia
             lvFound.Update();
         }
 
-        // === V17 NO COLUMNWIDTH ANIMATION: 禁用后重新启用 Scrollable，强制 WinForms 重算滚动条
+        // 禁用后重新启用 Scrollable，强制 WinForms 重算滚动条
         private void ForceHideListViewHScroll()
         {
             // Needs a live window handle, because toggling Scrollable acts on the native control.
@@ -344,7 +344,7 @@ namespace SelviNia
             split.Panel2MinSize = 520;
 
             // 右侧内部再分成 Modbus Setting + Found/Baud
-            // V14: 内部只留一个中间分割条（左：配置；右：波特率+扫描+列表）
+            // 内部只留一个中间分割条（左：配置；右：波特率+扫描+列表）
             splitRight = new SplitContainer
             {
                 Dock = DockStyle.Fill,
@@ -571,10 +571,10 @@ namespace SelviNia
             // 先加列占位，后续会用代码强制调整列宽
             lvFound.Columns.Add("Found Devices (Double click to open)", 10);
 
-            // === V17: 将列宽同步到 ListView 可视区域（消除横向滚动条的根因）
+            // 将列宽同步到 ListView 可视区域（消除横向滚动条的根因）
             HookFoundListNoHScroll();
 
-            // V17：列宽事件驱动（替代 V16 循环刷新，减少频繁重绘闪烁）
+            // 列宽事件驱动（减少频繁重绘闪烁）
             AdjustFoundColumnWidth(); // 初始化一次
 
             // Bottom strips for progress and status; the dock-order note below covers their
@@ -1117,7 +1117,7 @@ namespace SelviNia
                     lvFound.Items.Add(item);
                 }
                 lvFound.EndUpdate();
-                // ✅ 扫描完成后立即刷新列宽，确保无横向滚动条
+                // 扫描完成后立即刷新列宽，确保无横向滚动条
                 BeginInvoke(new Action(AdjustFoundColumnWidth));
 
                 if (lvFound.Items.Count > 0)
@@ -1385,7 +1385,7 @@ namespace SelviNia
         }
 
         // 探测阶段：广播 ID=0 + FC=03 去读 Holding Register(0x07D0=2000) 读 8 words(16 bytes ASCII)
-        // V19.1: 使用广播 ID=0，不关心响应 ID，解析协议响应并返回真实从站 ID
+        // 使用广播 ID=0，不关心响应 ID，解析协议响应并返回真实从站 ID
         private (bool ok, int slave, string product, int baud) TryProbeWithAddr0(
             string com, int baud, Parity parity, StopBits stopBits, int timeoutMs)
         {
@@ -1438,7 +1438,7 @@ namespace SelviNia
         }
 
         // 扫描阶段：单点查询读取 Holding Register 0x07D0
-        // V19.1: 使用原始请求帧构建，通过 sp.Write() 发送，ReadRtuResponseFc03 接收
+        // 使用原始请求帧构建，通过 sp.Write() 发送，ReadRtuResponseFc03 接收
         private (bool ok, string product) TryReadProductById(SerialPort sp, byte slaveId)
         {
             try
@@ -1671,7 +1671,7 @@ namespace SelviNia
                 try { splitRight.SplitterDistance = leftB; } catch { }
             }
 
-            // === V17: 分割后强制刷新 ListView 列宽（修复“界面只显示一半”）
+            // 分割后强制刷新 ListView 列宽（修复“界面只显示一半”）
             // 必须放在两个布局切换之后，确保 ListView 控件尺寸已最终计算完成
             BeginInvoke(new Action(AdjustFoundColumnWidth));
         }
