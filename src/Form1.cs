@@ -704,8 +704,7 @@ namespace SelviNia
                 {
                     // The friendly-name lookup runs off the UI thread and only when the sorted
                     // list differs case-insensitively from the last snapshot.
-                    var friendly = await Task.Run(() => QueryFriendlyNames(ports));
-                    _lastFriendlyNames = friendly;
+                    _lastFriendlyNames = await Task.Run(() => QueryFriendlyNames(ports));
                     _lastPortsSnapshot = ports;
                 }
 
