@@ -1582,7 +1582,7 @@ namespace SelviNia
                 SetConnState(true);
 
                 ushort stationId = comm[0];
-                ushort llType = comm[2];
+                ushort baudIndex = comm[2];
                 ushort parity = comm[3];
                 ushort stop01 = comm[4];
                 ushort normalToMs = comm[5];
@@ -1591,8 +1591,8 @@ namespace SelviNia
                 _slaveId = (stationId >= 1 && stationId <= 255) ? stationId : _slaveId;
                 // A baud index of 10 or more is treated as unknown, and the index of the current
                 // baud is used instead. If that lookup also fails (-1), _baud stays unchanged. For
-                // example, llType 3 gives 9600.
-                int bidx = llType >= BAUD_TABLE.Length ? Array.IndexOf(BAUD_TABLE, _baud) : llType;
+                // example, baudIndex 3 gives 9600.
+                int bidx = baudIndex >= BAUD_TABLE.Length ? Array.IndexOf(BAUD_TABLE, _baud) : baudIndex;
                 _baud = (bidx >= 0 && bidx < BAUD_TABLE.Length) ? BAUD_TABLE[bidx] : _baud;
                 _parity = parity == 1 ? Parity.Odd : (parity == 2 ? Parity.Even : Parity.None);
                 _stopBits = stop01 == 1 ? StopBits.Two : StopBits.One;
