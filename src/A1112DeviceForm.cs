@@ -1110,7 +1110,7 @@ namespace SelviNia
 
         private static TextBox MakeHexTextBox()
         {
-            var tb = new TextBox
+            return new TextBox
             {
                 Text = "0x00",
                 ReadOnly = true,
@@ -1120,7 +1120,6 @@ namespace SelviNia
                 Margin = new Padding(0, 8, 0, 0),
                 TextAlign = HorizontalAlignment.Center
             };
-            return tb;
         }
 
         /// <summary>
@@ -1441,8 +1440,7 @@ namespace SelviNia
         private void ToggleMaskButton(Button[] buttons, int bit)
         {
             bool current = buttons[bit].Tag is bool v && v;
-            bool next = !current;
-            SetButtonState(buttons[bit], next);
+            SetButtonState(buttons[bit], !current);
         }
 
         /// <summary>
@@ -1731,8 +1729,7 @@ namespace SelviNia
                 // Waits before touching the port, based on the old baud and the direction of
                 // change. For example, going from 9600 up waits 380 ms, and going from 1200 to
                 // 9600 waits 1600 ms.
-                int settleDelayBefore = CalcSwitchSettleDelayMs(oldBaud, newBaud);
-                await Task.Delay(settleDelayBefore);
+                await Task.Delay(CalcSwitchSettleDelayMs(oldBaud, newBaud));
 
                 bool portReopenOk;
                 if (serialChanged)
@@ -1766,8 +1763,7 @@ namespace SelviNia
                     try { _port.DiscardInBuffer(); _port.DiscardOutBuffer(); } catch { }
                 }
 
-                int guardMs = CalcInterFrameDelayMs(_baud);
-                await Task.Delay(guardMs);
+                await Task.Delay(CalcInterFrameDelayMs(_baud));
 
                 // The save goes to the new station ID at the new settings, so it also confirms the
                 // device answers at its new address.
