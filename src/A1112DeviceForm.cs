@@ -511,7 +511,7 @@ namespace SelviNia
             // Three left rows: the comm block at the shared top height, identity at 150 pixels,
             // and the rest as free space.
             leftLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, TOP_BLOCK_H));
-            leftLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
+            leftLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, IDENTITY_BLOCK_H));
             leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             leftPanel.Controls.Add(leftLayout);
 
@@ -792,8 +792,8 @@ namespace SelviNia
                 Margin = new Padding(0),
                 Padding = new Padding(0, 2, 0, 0)
             };
-            btnCfsDo = new Button[2];
-            for (int i = 0; i < 2; i++)
+            btnCfsDo = new Button[DO_COUNT];
+            for (int i = 0; i < DO_COUNT; i++)
             {
                 int bit = i;
                 var b = new Button
@@ -867,8 +867,8 @@ namespace SelviNia
                 Margin = new Padding(0),
                 Padding = new Padding(0, 2, 0, 0)
             };
-            btnPwrDo = new Button[2];
-            for (int i = 0; i < 2; i++)
+            btnPwrDo = new Button[DO_COUNT];
+            for (int i = 0; i < DO_COUNT; i++)
             {
                 int bit = i;
                 var b = new Button
@@ -1920,7 +1920,7 @@ namespace SelviNia
                 var enReg = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_CFS_ENABLE, 1, _timeoutMs));
                 var aoReg = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_AO0_CFS, 2, _timeoutMs));
                 var toReg = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_CFS_TIMEOUT_MS, 1, _timeoutMs));
-                var doBits = await Task.Run(() => ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_CFS_DO0, 2, _timeoutMs));
+                var doBits = await Task.Run(() => ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_CFS_DO0, DO_COUNT, _timeoutMs));
 
                 if (enReg == null || aoReg == null || toReg == null || doBits == null)
                 {
@@ -2034,7 +2034,7 @@ namespace SelviNia
             {
                 if (!noLock) SetBusy(true, "Reading Power-up ...");
                 var aoReg = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_AO0_PWRUP, 2, _timeoutMs));
-                var doBits = await Task.Run(() => ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_PWRUP_DO0, 2, _timeoutMs));
+                var doBits = await Task.Run(() => ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_PWRUP_DO0, DO_COUNT, _timeoutMs));
 
                 if (aoReg == null || doBits == null)
                 {
@@ -2496,7 +2496,7 @@ namespace SelviNia
             var di = ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_DI0, 18, _timeoutMs);
             if (di == null) return LiveSnapshot.Fail("Read DI/DO coils 0..17");
 
-            var burn = ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_BURNOUT0, 4, _timeoutMs);
+            var burn = ModbusRtu.ReadCoils(_port, (byte)_slaveId, COIL_BURNOUT0, BO_COUNT, _timeoutMs);
             if (burn == null) return LiveSnapshot.Fail("Read burn-out coils 64..67");
 
             return new LiveSnapshot
@@ -2571,13 +2571,13 @@ namespace SelviNia
             // bits at 0, so the cells show off instead of stale state.
             if (live.Coils0.Length >= 18)
             {
-                for (int i = 0; i < 2; i++) if (live.Coils0[0 + i]) new_di |= (byte)(1 << i);
-                for (int i = 0; i < 2; i++) if (live.Coils0[16 + i]) new_do |= (ushort)(1 << i);
+                for (int i = 0; i < DI_COUNT; i++) if (live.Coils0[COIL_DI0 + i]) new_di |= (byte)(1 << i);
+                for (int i = 0; i < DO_COUNT; i++) if (live.Coils0[COIL_DO0 + i]) new_do |= (ushort)(1 << i);
             }
             byte new_bo = 0;
-            if (live.Burnout.Length >= 4)
+            if (live.Burnout.Length >= BO_COUNT)
             {
-                for (int i = 0; i < 4; i++) if (live.Burnout[i]) new_bo |= (byte)(1 << i);
+                for (int i = 0; i < BO_COUNT; i++) if (live.Burnout[i]) new_bo |= (byte)(1 << i);
             }
             _diState2 = new_di;
             _doState2 = new_do;
