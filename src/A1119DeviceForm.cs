@@ -1521,14 +1521,13 @@ namespace SelviNia
                     int settle = CalcSwitchSettleDelayMs(oldBaud, newBaud);
                     await Task.Delay(settle);
 
-                    var reopenTask = ReopenWithSettingsAsync(_baud, _parity, _stopBits, tries: 3);
-                    bool okOpen = await reopenTask;
+                    bool okOpen = await ReopenWithSettingsAsync(_baud, _parity, _stopBits, tries: 3);
 
                     if (!okOpen)
                     {
                         // On failure the port is reopened with the old settings, the fields and
                         // controls return to the old values, and the method stops before the save.
-                        bool rollback = await ReopenWithSettingsAsync(
+                        await ReopenWithSettingsAsync(
                             oldBaud, oldParity, oldStop, tries: 2
                         );
 
@@ -1725,8 +1724,7 @@ namespace SelviNia
             int total = splitMain.Width;
             if (total <= 0) return;
 
-            int p1Min = splitMain.Panel1MinSize;
-            int minDist = p1Min;
+            int minDist = splitMain.Panel1MinSize;
             // Largest distance that still leaves Panel2MinSize for the right side. A width of 1100
             // gives 1100 − 600 − 6 = 494, so a distance of 520 is pulled back to 494. When the
             // width cannot fit both minimums, the left minimum wins.
