@@ -148,7 +148,7 @@ namespace SelviNia
         /// <summary>
         /// All false at start, so every channel shows Offline until the first successful poll.
         /// </summary>
-        private bool[] _aiOnlineState = new bool[8]; // Online/Offline derived from Burn-out coil [64..71]
+        private bool[] _aiOnlineState = new bool[AI_COUNT]; // Online/Offline derived from Burn-out coil [64..71]
 
         // ---------- No-response detection ----------
         private const int NO_RESP_LIMIT = 5;
@@ -186,18 +186,18 @@ namespace SelviNia
         private readonly System.Threading.SemaphoreSlim _ioLock = new System.Threading.SemaphoreSlim(1, 1);
 
         // ---------- Snapshot state ----------
-        private ushort[] _aiIntState = new ushort[8];
+        private ushort[] _aiIntState = new ushort[AI_COUNT];
         /// <summary>
         /// Taken from registers 128..135, which are offset 32 in the polled 96.. block.
         /// </summary>
-        private ushort[] _ai01State = new ushort[8];
+        private ushort[] _ai01State = new ushort[AI_COUNT];
         /// <summary>
         /// Taken from registers 160..167, which are offset 64 in the polled block.
         /// </summary>
-        private ushort[] _aiPctState = new ushort[8];
+        private ushort[] _aiPctState = new ushort[AI_COUNT];
 
         // ---------- Offset state ----------
-        private short[] _aiOffsetInt = new short[8]; // 1mA per LSB
+        private short[] _aiOffsetInt = new short[AI_COUNT]; // 1mA per LSB
 
         /// <summary>
         /// A baud rate's position in this table is the index stored in device register 301; for
@@ -353,8 +353,8 @@ namespace SelviNia
             };
             // Heights 370 and 150 equal TOP_BLOCK_H and IDENTITY_BLOCK_H. The third row takes the
             // remaining height and holds no control.
-            leftStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 370f));
-            leftStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
+            leftStack.RowStyles.Add(new RowStyle(SizeType.Absolute, TOP_BLOCK_H));
+            leftStack.RowStyles.Add(new RowStyle(SizeType.Absolute, IDENTITY_BLOCK_H));
             leftStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             leftPanel.Controls.Add(leftStack);
 
@@ -377,8 +377,8 @@ namespace SelviNia
             rightStack.RowStyles.Clear();
             // Fixed heights for the channel table, the DI strip (62, equal to RIGHT_DI_H) and the
             // online strip.
-            rightStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 370f));
-            rightStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 62f));
+            rightStack.RowStyles.Add(new RowStyle(SizeType.Absolute, TOP_BLOCK_H));
+            rightStack.RowStyles.Add(new RowStyle(SizeType.Absolute, RIGHT_DI_H));
             rightStack.RowStyles.Add(new RowStyle(SizeType.Absolute, RIGHT_AI_ONLINE_H));
             rightPanel.Controls.Add(rightStack);
 
@@ -411,8 +411,7 @@ namespace SelviNia
             UpdateAllUi();
         }
         /// <summary>
-        /// Sizes of the channel and input arrays and loops. Several loops below use the literal 8
-        /// or 4, so these constants must stay equal to those literals.
+        /// Sizes of the channel and input arrays and loops.
         /// </summary>
         private const int AI_COUNT = 8;
         private const int DI_COUNT = 4;
@@ -990,7 +989,7 @@ namespace SelviNia
                     // DI: 0..3
                     byte di = 0;
                     // Coils 0..3 become bits 0..3 of _diState4.
-                    for (int i = 0; i < 4; i++)
+                    for (int i = 0; i < DI_COUNT; i++)
                         if (coils[i]) di |= unchecked((byte)(1 << i));
                     _diState4 = di;
 
@@ -1005,7 +1004,7 @@ namespace SelviNia
                     }
 
                     // ---- hr block ----
-                    for (int ch = 0; ch < 8; ch++)
+                    for (int ch = 0; ch < AI_COUNT; ch++)
                     {
                         // Indices 0, 32 and 64 into the 72-register block are registers 96+ch,
                         // 128+ch and 160+ch; for ch 2, hr[34] is register 130.
@@ -1209,7 +1208,7 @@ namespace SelviNia
                 ResetNoResponse();
                 SetConnState(true);
 
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < AI_COUNT; i++)
                 {
                     // Each register is read as signed 16-bit, so 0xFFF6 becomes -10. The editor
                     // shows the value clamped to ±20000, so 25000 appears as 20000, while
@@ -1245,8 +1244,8 @@ namespace SelviNia
             {
                 SetBusy(true, "Writing offsets (HR225..232) + Save(HR12) ...");
 
-                ushort[] regs = new ushort[8];
-                for (int i = 0; i < 8; i++)
+                ushort[] regs = new ushort[AI_COUNT];
+                for (int i = 0; i < AI_COUNT; i++)
                 {
                     int v = (int)nudAiOffset[i].Value; // Value already clamped by min/max, but clamp defensively
                     if (v < -20000) v = -20000;
