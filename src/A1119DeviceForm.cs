@@ -559,10 +559,9 @@ namespace SelviNia
                 Margin = new Padding(0)
             };
 
-            // Button width uses RIGHT_AI_ONLINE_H, which is 100 pixels.
-            btnCommRestore = new Button { Text = "Restore", Width = RIGHT_AI_ONLINE_H, Height = 34, Margin = new Padding(0, 0, 10, 0) };
-            btnCommUpdate = new Button { Text = "Update", Width = RIGHT_AI_ONLINE_H, Height = 34, Margin = new Padding(0, 0, 10, 0) };
-            btnBack = new Button { Text = "Back", Width = RIGHT_AI_ONLINE_H, Height = 34, Margin = new Padding(0, 0, 0, 0) };
+            btnCommRestore = new Button { Text = "Restore", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
+            btnCommUpdate = new Button { Text = "Update", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
+            btnBack = new Button { Text = "Back", Width = 100, Height = 34, Margin = new Padding(0, 0, 0, 0) };
 
             btnRow.Controls.Add(btnCommRestore);
             btnRow.Controls.Add(btnCommUpdate);
@@ -730,12 +729,12 @@ namespace SelviNia
 
                 // Plain panel around the editor so it keeps its own width, docked left, inside the
                 // fill-docked cell.
-                var wrap02 = new Panel
+                var offsetWrap = new Panel
                 {
                     Dock = DockStyle.Fill
                 };
-                wrap02.Controls.Add(nud);
-                tbl.Controls.Add(wrap02, 5, i + 1);
+                offsetWrap.Controls.Add(nud);
+                tbl.Controls.Add(offsetWrap, 5, i + 1);
             }
 
             wrap.Controls.Add(tbl);
