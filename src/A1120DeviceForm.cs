@@ -1661,11 +1661,11 @@ namespace SelviNia
             private static byte[] ReadExactBytesToReadLoop(SerialPort sp, int need, int timeoutMs)
             {
                 // One deadline covers the whole reply, not each byte.
-                var statusEnd = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
                 var buf = new byte[need];
                 int got = 0;
 
-                while (got < need && DateTime.UtcNow < statusEnd)
+                while (got < need && DateTime.UtcNow < deadline)
                 {
                     int avail;
                     try { avail = sp.BytesToRead; } catch { return null; }
