@@ -1346,7 +1346,7 @@ namespace SelviNia
                 short s = unchecked((short)offs[ch]);
                 // 65521 becomes -15 and then -1.5. A stored value outside ±100.0 shows clamped to
                 // the editor's range.
-                nudOffs[ch].Value = Math.Max(nudOffs[ch].Minimum, Math.Min(nudOffs[ch].Maximum, (decimal)s / 10m));
+                nudOffs[ch].Value = Math.Max(nudOffs[ch].Minimum, Math.Min(nudOffs[ch].Maximum, s / 10m));
             }
         }
 
@@ -1694,7 +1694,7 @@ namespace SelviNia
                 ushort crc = 0xFFFF;
                 for (int pos = 0; pos < len; pos++)
                 {
-                    crc ^= (ushort)data[offset + pos];
+                    crc ^= data[offset + pos];
                     for (int i = 0; i < 8; i++)
                     {
                         bool lsb = (crc & 1) != 0;
