@@ -380,7 +380,7 @@ namespace SelviNia
 
             // The 1..255 limits match the station range, so the editor cannot produce an ID that
             // WriteAsync would have to clamp.
-            nudId = new NumericUpDown { Minimum = 1m, Maximum = STATION_ID_MAX, Value = ClampToDecimal(_slaveId, STATION_ID_MIN, STATION_ID_MAX), Width = 90 };
+            nudId = new NumericUpDown { Minimum = STATION_ID_MIN, Maximum = STATION_ID_MAX, Value = ClampToDecimal(_slaveId, STATION_ID_MIN, STATION_ID_MAX), Width = 90 };
             nudId.TextAlign = HorizontalAlignment.Left;
             nudId.Margin = new Padding(0, 1, 0, 0);
 
@@ -853,9 +853,9 @@ namespace SelviNia
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => ShowDisconnectedTemps(status))); return; }
             // Blanks only when the list exists and still has its eight rows.
-            if (lvTemps != null && !lvTemps.IsDisposed && lvTemps.Items.Count >= 8)
+            if (lvTemps != null && !lvTemps.IsDisposed && lvTemps.Items.Count >= CH_COUNT)
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < CH_COUNT; i++)
                 {
                     var item = lvTemps.Items[i];
                     item.SubItems[2].Text = "----";
@@ -1304,7 +1304,7 @@ namespace SelviNia
         private void UpdateTempsUi(ushort[] regs)
         {
             // Expects the eight rows built in BuildRightTemps.
-            if (lvTemps.Items.Count < 8) return;
+            if (lvTemps.Items.Count < CH_COUNT) return;
 
             for (int ch = 0; ch < CH_COUNT; ch++)
             {
