@@ -506,12 +506,12 @@ namespace SelviNia
             idPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
 
             var lblHex = new Label { Text = "Hex", AutoSize = true, Padding = new Padding(0, 5, 6, 0), Margin = new Padding(0) };
-            var tbIdHex = this.tbIdHex = new TextBox { Width = 70, ReadOnly = true, Margin = new Padding(0, 1, 0, 0) };
+            tbIdHex = new TextBox { Width = 70, ReadOnly = true, Margin = new Padding(0, 1, 0, 0) };
 
             var lblDec = new Label { Text = "Dec", AutoSize = true, Padding = new Padding(8, 5, 6, 0), Margin = new Padding(0) };
             // NumericUpDown throws when Value is outside Minimum..Maximum, which is why the
             // constructor's slaveId must already be within 1..255.
-            var nudIdDec = this.nudIdDec = new NumericUpDown { Minimum = 1, Maximum = 255, Value = _slaveId, Width = 90, Margin = new Padding(0, 1, 0, 0) };
+            nudIdDec = new NumericUpDown { Minimum = 1, Maximum = 255, Value = _slaveId, Width = 90, Margin = new Padding(0, 1, 0, 0) };
             nudIdDec.TextAlign = HorizontalAlignment.Left;
 
             idPanel.Controls.Add(lblHex, 0, 0);
@@ -521,7 +521,7 @@ namespace SelviNia
             t.Controls.Add(idPanel, 1, 0);
 
             t.Controls.Add(new Label { Text = "Baud Rate", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 1);
-            var cbBaud = this.cbBaud = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+            cbBaud = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
             // The items are boxed ints, so assigning an int to SelectedItem matches by value.
             // ApplyCommAsync reads the selection back with "as int?".
             cbBaud.Items.AddRange(BAUD_TABLE.Cast<object>().ToArray());
@@ -529,7 +529,7 @@ namespace SelviNia
             t.Controls.Add(cbBaud, 1, 1);
 
             t.Controls.Add(new Label { Text = "Parity", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 2);
-            var cbParity = this.cbParity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+            cbParity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
             cbParity.Items.AddRange(new object[] { "None", "Odd", "Even" });
             // The combo index matches the HR302 encoding (0 None, 1 Odd, 2 Even). Any other Parity
             // value shows as None.
@@ -537,11 +537,11 @@ namespace SelviNia
             t.Controls.Add(cbParity, 1, 2);
 
             t.Controls.Add(new Label { Text = "Data Bits", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 3);
-            var tbDataBits = this.tbDataBits = new TextBox { Width = 240, ReadOnly = true, Text = "8" };
+            tbDataBits = new TextBox { Width = 240, ReadOnly = true, Text = "8" };
             t.Controls.Add(tbDataBits, 1, 3);
 
             t.Controls.Add(new Label { Text = "Stop Bits", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 4);
-            var cbStop = this.cbStop = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+            cbStop = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
             cbStop.Items.AddRange(new object[] { "1", "2" });
             // Index 1 means two stop bits and anything else shows as one, matching HR303 (0 is one
             // stop bit, 1 is two).
@@ -549,7 +549,7 @@ namespace SelviNia
             t.Controls.Add(cbStop, 1, 4);
 
             t.Controls.Add(new Label { Text = "Protocol", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 5);
-            var cbProtocol = this.cbProtocol = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+            cbProtocol = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
             cbProtocol.Items.AddRange(new object[] { "Modbus-RTU", "Modbus-ASCII" });
             cbProtocol.SelectedIndex = 0; // RTU
             // The protocol selector is fixed on RTU and disabled. ApplyCommAsync always writes 0
@@ -558,12 +558,12 @@ namespace SelviNia
             t.Controls.Add(cbProtocol, 1, 5);
 
             t.Controls.Add(new Label { Text = "Firmware", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 6);
-            var tbFirmware = this.tbFirmware = new TextBox { Width = 240, ReadOnly = true, Text = "N/A" };
+            tbFirmware = new TextBox { Width = 240, ReadOnly = true, Text = "N/A" };
             t.Controls.Add(tbFirmware, 1, 6);
 
             // Optional info line (Comm Fail Safe)
             t.Controls.Add(new Label { Text = "Comm Safety", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 7);
-            var tbCommSafety = this.tbCommSafety = new TextBox { Width = 240, ReadOnly = true, Text = "DI-only" };
+            tbCommSafety = new TextBox { Width = 240, ReadOnly = true, Text = "DI-only" };
             t.Controls.Add(tbCommSafety, 1, 7);
 
             var btnBar = new FlowLayoutPanel
@@ -579,9 +579,9 @@ namespace SelviNia
 
             // Restore, Update and Back are all disabled by SetBusy while a read or write holds the
             // port.
-            var btnCommRestore = this.btnCommRestore = new Button { Text = "Restore", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
-            var btnCommUpdate = this.btnCommUpdate = new Button { Text = "Update", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
-            var btnBack = this.btnBack = new Button { Text = "Back", Width = 100, Height = 34, Margin = new Padding(0, 0, 0, 0) };
+            btnCommRestore = new Button { Text = "Restore", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
+            btnCommUpdate = new Button { Text = "Update", Width = 100, Height = 34, Margin = new Padding(0, 0, 10, 0) };
+            btnBack = new Button { Text = "Back", Width = 100, Height = 34, Margin = new Padding(0, 0, 0, 0) };
 
             btnBar.Controls.Add(btnCommRestore);
             btnBar.Controls.Add(btnCommUpdate);
@@ -615,15 +615,15 @@ namespace SelviNia
             gbIdentity.Controls.Add(t);
 
             t.Controls.Add(new Label { Text = "Product", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 0);
-            var tbProduct = this.tbProduct = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
+            tbProduct = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
             t.Controls.Add(tbProduct, 1, 0);
 
             t.Controls.Add(new Label { Text = "Version", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 1);
-            var tbVersion = this.tbVersion = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
+            tbVersion = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
             t.Controls.Add(tbVersion, 1, 1);
 
             t.Controls.Add(new Label { Text = "Serial", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 2);
-            var tbSerial = this.tbSerial = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
+            tbSerial = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
             t.Controls.Add(tbSerial, 1, 2);
         }
 
