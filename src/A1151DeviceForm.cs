@@ -884,8 +884,8 @@ namespace SelviNia
                 ApplyPortTimeouts();
 
                 // comm block HR299..HR303 => Station/Protocol/Baud/Parity/StopBits
-                var nw = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_STATION_ID_NEW, 5, _timeoutMs));
-                if (nw == null)
+                var commRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_STATION_ID_NEW, 5, _timeoutMs));
+                if (commRegs == null)
                 {
                     RecordNoResponse("Read comm HR299..303 failed");
                     SetBusy(false, "Read comm failed.");
@@ -894,10 +894,10 @@ namespace SelviNia
 
                 // Index 1 (HR300, protocol) is not decoded. The protocol selector is forced to RTU
                 // further down instead.
-                ushort stationRegRaw = nw[0];      // HR299
-                ushort baudIndexRaw = nw[2];      // HR301 (0~9)
-                ushort parityReg = nw[3];      // HR302 (0=None,1=Odd,2=Even)
-                ushort stopBitsReg = nw[4];      // HR303 (0=1,1=2)
+                ushort stationRegRaw = commRegs[0];      // HR299
+                ushort baudIndexRaw = commRegs[2];      // HR301 (0~9)
+                ushort parityReg = commRegs[3];      // HR302 (0=None,1=Odd,2=Even)
+                ushort stopBitsReg = commRegs[4];      // HR303 (0=1,1=2)
 
                 // An out-of-range station keeps the current one. For example, a raw 0 or 300
                 // leaves _slaveId unchanged, while 17 switches addressing to 17.
@@ -1388,8 +1388,7 @@ namespace SelviNia
             // to Panel1's minimum.
             if (max1 < min1) max1 = min1;
 
-            int d = splitMain.SplitterDistance;
-            int clamped = Math.Max(min1, Math.Min(d, max1));
+            int clamped = Math.Max(min1, Math.Min(splitMain.SplitterDistance, max1));
 
             try
             {
