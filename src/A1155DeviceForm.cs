@@ -32,7 +32,7 @@ namespace SelviNia
         private SplitContainer splitMain;
         private Panel leftPanel;
         private Panel rightPanel;
-        private GroupBox gb1055;
+        private GroupBox gbComm;
         private NumericUpDown nudIdDec;
         private TextBox tbIdHex;
         private ComboBox cbBaud;
@@ -267,7 +267,7 @@ namespace SelviNia
             leftStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             leftPanel.Controls.Add(leftStack);
 
-            gb1055 = new GroupBox
+            gbComm = new GroupBox
             {
                 Text = GetUiModelShortName() + " Modbus",
                 Dock = DockStyle.Fill,
@@ -280,7 +280,7 @@ namespace SelviNia
                 Padding = new Padding(10)
             };
 
-            leftStack.Controls.Add(gb1055, 0, 0);
+            leftStack.Controls.Add(gbComm, 0, 0);
             leftStack.Controls.Add(gbIdentity, 0, 1);
 
             BuildLeftComm();
@@ -368,7 +368,7 @@ namespace SelviNia
                 tbl.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
             tbl.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); // buttons row
             tbl.RowStyles.Add(new RowStyle(SizeType.Percent, 100f)); // spacer
-            gb1055.Controls.Add(tbl);
+            gbComm.Controls.Add(tbl);
 
             tbl.Controls.Add(new Label { Text = "Station", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 0);
 

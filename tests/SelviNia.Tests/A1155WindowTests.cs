@@ -58,7 +58,7 @@ namespace SelviNia.Tests
                 Assert.Equal(15.0m, F<NumericUpDown>(form, "nudCfsTimeoutSec").Value);
                 Assert.Equal("0x000F", F<TextBox>(form, "tbCfsMaskHex").Text);
                 Assert.Equal("0x0081", F<TextBox>(form, "tbPwrMaskHex").Text);
-                Assert.Equal("1155 Modbus", F<GroupBox>(form, "gb1055").Text);
+                Assert.Equal("1155 Modbus", F<GroupBox>(form, "gbComm").Text);
                 var conn = F<Label>(form, "lblConn");
                 Assert.Equal("Connected", conn.Text);
                 Assert.Equal(Color.ForestGreen, conn.ForeColor);
@@ -240,7 +240,7 @@ namespace SelviNia.Tests
             OnWindow(bus, async form =>
             {
                 Assert.IsType<A1155SDeviceForm>(form);
-                Assert.Equal("1155S Modbus", F<GroupBox>(form, "gb1055").Text);
+                Assert.Equal("1155S Modbus", F<GroupBox>(form, "gbComm").Text);
                 Assert.StartsWith("Utility - A-1155S (", form.Text);
                 Assert.Equal("A-1155S", F<TextBox>(form, "tbProduct").Text);
                 Assert.Equal("SN-A1155-000123", F<TextBox>(form, "tbSerial").Text);
