@@ -1103,15 +1103,15 @@ namespace SelviNia
         private static int CalcSwitchSettleDelayMs(int oldBaud, int newBaud)
         {
             // 보레이트 전환 후 장치 내부 적용/무음구간 여유시간
-            bool slowingDown = newBaud > oldBaud;
+            bool goingUp = newBaud > oldBaud;
 
-            if (oldBaud <= 1200) return slowingDown ? 1600 : 900;
-            if (oldBaud <= 2400) return slowingDown ? 1200 : 750;
-            if (oldBaud <= 4800) return slowingDown ? 800 : 550;
-            return slowingDown ? 380 : 380;
+            if (oldBaud <= 1200) return goingUp ? 1600 : 900;
+            if (oldBaud <= 2400) return goingUp ? 1200 : 750;
+            if (oldBaud <= 4800) return goingUp ? 800 : 550;
+            return goingUp ? 380 : 380;
         }
 
-        private async Task<ushort[]> VerifyReadHr0_3WithRetryAsync(int maxTries, int baseDelayMs)
+        private async Task<ushort[]> VerifyReadHr299_303WithRetryAsync(int maxTries, int baseDelayMs)
         {
             for (int i = 0; i < maxTries; i++)
             {
@@ -1262,7 +1262,7 @@ namespace SelviNia
                 SetConnState(true);
 
                 // 전환 후 재검증
-                ushort[] verify = await VerifyReadHr0_3WithRetryAsync(maxTries: 6, baseDelayMs: 200);
+                ushort[] verify = await VerifyReadHr299_303WithRetryAsync(maxTries: 6, baseDelayMs: 200);
                 if (verify == null)
                 {
                     RecordNoResponse("Verify after switch failed");
