@@ -673,7 +673,7 @@ namespace SelviNia
             doGrid.Controls.Add(btnFlow, 0, 0);
             doGrid.SetColumnSpan(btnFlow, 2);
 
-            btnDoNow = new Button[8];
+            btnDoNow = new Button[DO_COUNT];
             for (int i = 0; i < DO_COUNT; i++)
             {
                 int bi = i;
@@ -715,7 +715,7 @@ namespace SelviNia
             diGrid.Controls.Add(diFlow, 0, 0);
             diGrid.SetColumnSpan(diFlow, 2);
 
-            lblDiNow = new Label[8];
+            lblDiNow = new Label[DI_COUNT];
             for (int i = 0; i < DI_COUNT; i++)
             {
                 int bi = i;
@@ -767,8 +767,7 @@ namespace SelviNia
             }
             tbCfsMaskHex.TextChanged += (_, __) =>
             {
-                ushort mask = ParseHexU16(tbCfsMaskHex.Text, 0);
-                RefreshMaskButtons(btnCfsDo, mask);
+                RefreshMaskButtons(btnCfsDo, ParseHexU16(tbCfsMaskHex.Text, 0));
             };
 
             for (int i = 0; i < 8; i++)
@@ -784,8 +783,7 @@ namespace SelviNia
             }
             tbPwrMaskHex.TextChanged += (_, __) =>
             {
-                ushort mask = ParseHexU16(tbPwrMaskHex.Text, 0);
-                RefreshMaskButtons(btnPwrDo, mask);
+                RefreshMaskButtons(btnPwrDo, ParseHexU16(tbPwrMaskHex.Text, 0));
             };
 
             for (int i = 0; i < DO_COUNT; i++)
@@ -913,9 +911,9 @@ namespace SelviNia
 
                     byte diNow = 0;
                     ushort doNow = 0;
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < DI_COUNT; i++)
                         if (coils[i]) diNow |= (byte)(1 << i);
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < DO_COUNT; i++)
                         if (coils[16 + i]) doNow |= (ushort)(1 << i);
 
                     _diState8 = diNow;
