@@ -383,7 +383,7 @@ namespace SelviNia
 
             // The comm group is filled by BuildLeftComm and the identity group by
             // BuildLeftIdentity, which both need these fields assigned first.
-            gb1055 = new GroupBox
+            gbComm = new GroupBox
             {
                 Text = "1160 Modbus",
                 Dock = DockStyle.Fill,
@@ -398,7 +398,7 @@ namespace SelviNia
             };
 
             // Put Comm and Identity into separate rows with fixed/managed heights
-            leftLayout.Controls.Add(gb1055, 0, 0);
+            leftLayout.Controls.Add(gbComm, 0, 0);
             // Identity goes in row 1, just below the comm block in row 0.
             leftLayout.Controls.Add(gbIdentity, 0, 1);
 
@@ -512,7 +512,7 @@ namespace SelviNia
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 44f));
             // Row 9 takes the leftover height, so the button row stays 44 px tall.
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            gb1055.Controls.Add(layout);
+            gbComm.Controls.Add(layout);
 
             // Station ID (decimal + hex form)
             layout.Controls.Add(new Label { Text = "Station", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, 0, 0);
@@ -2796,7 +2796,7 @@ namespace SelviNia
         /// <summary>
         /// The group box that holds the comm grid built by BuildLeftComm.
         /// </summary>
-        private GroupBox gb1055;
+        private GroupBox gbComm;
         // Station ID UI: show HEX + DEC (1..255)
         // Reason: reduce mistakes when users remember hex (0x01~0xFF) but other software asks for dec
         private NumericUpDown nudIdDec;
