@@ -1370,7 +1370,7 @@ namespace SelviNia
         }
 
         // Read comm regs 299..303: Station ID, reserved, Baud index, Parity, Stop bits
-        private async Task<(bool ok, ushort reg799, ushort reg800, ushort reg801, ushort reg805)> ReadCommRegsAsync(byte slave)
+        private async Task<(bool ok, ushort stationId, ushort baudIdx, ushort parity, ushort stopBits)> ReadCommRegsAsync(byte slave)
         {
             // Reads the five comm registers starting at 299 on a worker thread. The caller must
             // already hold _ioLock. Index 1 is dropped; indexes 0, 2, 3 and 4 fill the tuple
@@ -1433,16 +1433,16 @@ namespace SelviNia
 
                 // A station value outside 1..255 is ignored and the current ID is kept. Reg 0 or
                 // 300 leaves _slaveId unchanged.
-                int id = (comm.reg799 >= 1 && comm.reg799 <= 255) ? comm.reg799 : _slaveId;
+                int id = (comm.stationId >= 1 && comm.stationId <= 255) ? comm.stationId : _slaveId;
                 // The register holds an index into BAUD_TABLE. A value of 3 maps to 9600. An index
                 // past the table end falls back to the current baud's index.
-                int baudIdx = (comm.reg800 < BAUD_TABLE.Length) ? comm.reg800 : Array.IndexOf(BAUD_TABLE, _baud);
+                int baudIdx = (comm.baudIdx < BAUD_TABLE.Length) ? comm.baudIdx : Array.IndexOf(BAUD_TABLE, _baud);
                 // The second range check covers the fallback, where IndexOf gives -1 if the
                 // current baud is not in the table; the current baud is then kept.
                 int baud = (baudIdx >= 0 && baudIdx < BAUD_TABLE.Length) ? BAUD_TABLE[baudIdx] : _baud;
                 // 1 decodes to Odd and 2 to Even. Every other value, including 0, decodes to None.
-                Parity parity = comm.reg801 switch { 1 => Parity.Odd, 2 => Parity.Even, _ => Parity.None };
-                StopBits stop = DecodeStopBitsSpec(comm.reg805);
+                Parity parity = comm.parity switch { 1 => Parity.Odd, 2 => Parity.Even, _ => Parity.None };
+                StopBits stop = DecodeStopBitsSpec(comm.stopBits);
 
                 // These locals only update the copy used for later requests. The port itself is
                 // not reopened here, so it keeps the settings it already has.
@@ -1890,29 +1890,29 @@ namespace SelviNia
                 if (!noLock) SetBusy(true, "Reading CFS (40215/40065 + coils48..63) ...");
 
                 // 1) CFS enable + flag from HR 214..215 (40215..40216)
-                ushort[] regs02 = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 214, 2, _timeoutMs));
+                ushort[] enFlagRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 214, 2, _timeoutMs));
                 // Registers 214 and 215 come back in one read; index 0 is enable and index 1 is
                 // the triggered flag.
-                if (regs02 == null)
+                if (enFlagRegs == null)
                 {
                     RecordNoResponse("Read CFS Enable/Flag (40215..40216)");
                     if (!noLock) SetBusy(false, "Read CFS failed.");
                     return;
                 }
                 // Any nonzero enable value shows as checked.
-                ushort enRaw = regs02[0];
-                ushort flgRaw = regs02[1];
+                ushort enRaw = enFlagRegs[0];
+                ushort flgRaw = enFlagRegs[1];
 
                 // 2) Timeout value from HR 64 (40065), 100 ms units
-                ushort[] regs04 = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 64, 1, _timeoutMs));
-                if (regs04 == null)
+                ushort[] timeoutRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 64, 1, _timeoutMs));
+                if (timeoutRegs == null)
                 {
                     RecordNoResponse("Read CFS Timeout (40065)");
                     if (!noLock) SetBusy(false, "Read CFS failed.");
                     return;
                 }
                 // t01 counts 100 ms ticks: a raw value of 150 shows as 15.0 seconds.
-                ushort t01 = regs04[0];
+                ushort t01 = timeoutRegs[0];
 
                 // 3) Mask from coils 48..63.
                 var m0 = await ReadMaskFromCoilsAsync(48);
