@@ -185,7 +185,7 @@ namespace SelviNia
             // Eight registers give 16 ASCII bytes. This method does not take _ioLock itself, so
             // callers must already hold it.
             var regsProduct = await Task.Run(
-                () => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 0x07D0, 8, _timeoutMs)
+                () => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_ID_PRODUCT_BASE, 8, _timeoutMs)
             );
             // A null result from the helper means a timeout, an exception frame or a bad CRC;
             // callers count it as no response.
@@ -911,8 +911,8 @@ namespace SelviNia
 
             // The array index is the DO channel number. Wire and UpdateBottomDiDoUi rely on
             // btnDoNow[i] matching coil 16 + i.
-            btnDoNow = new Button[4];
-            for (int i = 0; i < 4; i++)
+            btnDoNow = new Button[DO_COUNT];
+            for (int i = 0; i < DO_COUNT; i++)
             {
                 // This copy of i is used only in the button text; the click handler gets its own
                 // copy in Wire.
@@ -953,8 +953,8 @@ namespace SelviNia
 
             // The array index is the DI channel, matching bit i of _diState8 and coil i in the
             // poll.
-            lblDiNow = new Label[8];
-            for (int i = 0; i < 8; i++)
+            lblDiNow = new Label[DI_COUNT];
+            for (int i = 0; i < DI_COUNT; i++)
             {
                 int ch = i;
                 var b = new Label
@@ -1071,7 +1071,7 @@ namespace SelviNia
 
             // Bottom DO buttons
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < DO_COUNT; i++)
             {
                 // Copied per iteration for the same closure reason as the mask loops above.
                 int bit = i;
@@ -1285,10 +1285,10 @@ namespace SelviNia
                     byte diState = 0;
                     ushort doState = 0;
                     // Coils 0..7 become bits 0..7. For example, DI0 and DI3 on give 0x09.
-                    for (int i = 0; i < 8; i++) { if (coils[i]) diState |= (byte)(1 << i); }
+                    for (int i = 0; i < DI_COUNT; i++) { if (coils[i]) diState |= (byte)(1 << i); }
                     // Coils 16..19 become bits 0..3 of the DO state; coils 8..15 are read but not
                     // used.
-                    for (int i = 0; i < 4; i++) { if (coils[16 + i]) doState |= (ushort)(1 << i); }
+                    for (int i = 0; i < DO_COUNT; i++) { if (coils[COIL_DO_BASE + i]) doState |= (ushort)(1 << i); }
 
                     // Both fields are replaced as whole values, so a DO click handler never sees
                     // half of an update.
@@ -1328,7 +1328,7 @@ namespace SelviNia
                 SetBusy(true, $"Writing DO{doBit}={(on ? 1 : 0)} ...");
 
                 // DO2 is written to coil 18, the same coil the poll reads back into bit 2.
-                ushort coilAddr = (ushort)(16 + doBit);   // DO coil base + doBit
+                ushort coilAddr = (ushort)(COIL_DO_BASE + doBit);   // DO coil base + doBit
 
                 // The helper returns true only when the slave echoes the same address and value
                 // with a valid CRC.
@@ -1379,7 +1379,7 @@ namespace SelviNia
             {
                 // The slave is passed in, not read from _slaveId, so the verify step after a
                 // switch can address the new station.
-                var regs = ModbusRtu.ReadHolding(_port, slave, 299, 5, _timeoutMs);
+                var regs = ModbusRtu.ReadHolding(_port, slave, HR_SPEC_ID, 5, _timeoutMs);
                 // The length check keeps a short array from being indexed; a null result is
                 // reported as not ok with zeros.
                 if (regs != null && regs.Length == 5)
@@ -1465,17 +1465,17 @@ namespace SelviNia
                 cbStop.SelectedIndex = (_stopBits == StopBits.Two) ? 1 : 0;
 
                 // Identity: product (8 regs), version (4 regs), serial (12 regs)
-                ushort[] prodRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 2000, 8, _timeoutMs));
+                ushort[] prodRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_ID_PRODUCT_BASE, 8, _timeoutMs));
                 // Each identity read is tried even if the one before failed. Failures are counted
                 // one by one, and the fields that were not read are cleared below.
                 if (prodRegs == null)
                     RecordNoResponse("Read Product (HR2000..2007)");
 
-                ushort[] verRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 2010, 4, _timeoutMs));
+                ushort[] verRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_ID_VER_BASE, 4, _timeoutMs));
                 if (verRegs == null)
                     RecordNoResponse("Read Version (HR2010..2013)");
 
-                ushort[] serialRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 2020, 12, _timeoutMs));
+                ushort[] serialRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_ID_SERIAL_BASE, 12, _timeoutMs));
                 if (serialRegs == null)
                     RecordNoResponse("Read Serial (HR2020..2031)");
 
@@ -1702,7 +1702,7 @@ namespace SelviNia
                 // The write is addressed to oldId because the device still answers at its old
                 // station until it applies the new block.
                 bool okWrite = await Task.Run(() =>
-                    ModbusRtu.WriteMultipleRegs(_port, (byte)oldId, 299, regsSpec, _timeoutMs)
+                    ModbusRtu.WriteMultipleRegs(_port, (byte)oldId, HR_SPEC_ID, regsSpec, _timeoutMs)
                 );
 
                 // If the write fails, the local settings and port are left unchanged, so the form
@@ -1890,7 +1890,7 @@ namespace SelviNia
                 if (!noLock) SetBusy(true, "Reading CFS (40215/40065 + coils48..63) ...");
 
                 // 1) CFS enable + flag from HR 214..215 (40215..40216)
-                ushort[] enFlagRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 214, 2, _timeoutMs));
+                ushort[] enFlagRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_SPEC_COMM_SAFE_EN, 2, _timeoutMs));
                 // Registers 214 and 215 come back in one read; index 0 is enable and index 1 is
                 // the triggered flag.
                 if (enFlagRegs == null)
@@ -1904,7 +1904,7 @@ namespace SelviNia
                 ushort flgRaw = enFlagRegs[1];
 
                 // 2) Timeout value from HR 64 (40065), 100 ms units
-                ushort[] timeoutRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, 64, 1, _timeoutMs));
+                ushort[] timeoutRegs = await Task.Run(() => ModbusRtu.ReadHolding(_port, (byte)_slaveId, HR_SPEC_CFS_TIMEOUT01, 1, _timeoutMs));
                 if (timeoutRegs == null)
                 {
                     RecordNoResponse("Read CFS Timeout (40065)");
@@ -1915,7 +1915,7 @@ namespace SelviNia
                 ushort t01 = timeoutRegs[0];
 
                 // 3) Mask from coils 48..63.
-                var m0 = await ReadMaskFromCoilsAsync(48);
+                var m0 = await ReadMaskFromCoilsAsync(COIL_CFS_MASK_BASE);
                 if (!m0.ok)
                 {
                     RecordNoResponse("Read CFS Mask (coils48..63)");
@@ -1993,17 +1993,17 @@ namespace SelviNia
                 ushort mask = ParseHexU16(tbCfsMaskHex.Text, 0x0000);
 
                 // Write enable: 40215
-                bool okE = await Task.Run(() => ModbusRtu.WriteSingleReg(_port, (byte)_slaveId, 214, enRaw, _timeoutMs));
+                bool okE = await Task.Run(() => ModbusRtu.WriteSingleReg(_port, (byte)_slaveId, HR_SPEC_COMM_SAFE_EN, enRaw, _timeoutMs));
                 // If enable fails, neither timeout nor mask is sent.
                 if (!okE) { RecordNoResponse("Write CFS Enable (40215)"); SetBusy(false, "Write CFS failed."); return; }
 
                 // Write timeout: 40065
-                bool okT = await Task.Run(() => ModbusRtu.WriteSingleReg(_port, (byte)_slaveId, 64, t01, _timeoutMs));
+                bool okT = await Task.Run(() => ModbusRtu.WriteSingleReg(_port, (byte)_slaveId, HR_SPEC_CFS_TIMEOUT01, t01, _timeoutMs));
                 if (!okT) { RecordNoResponse("Write CFS Timeout (40065)"); SetBusy(false, "Write CFS failed."); return; }
 
                 // Bits 4..15 of the text are written as well, not only the four shown by the
                 // buttons.
-                bool okM = await WriteMaskToCoilsAsync(48, mask);
+                bool okM = await WriteMaskToCoilsAsync(COIL_CFS_MASK_BASE, mask);
                 if (!okM) { RecordNoResponse("Write CFS Mask (coils48..63)"); SetBusy(false, "Write CFS failed."); return; }
 
                 ResetNoResponse();
@@ -2042,7 +2042,7 @@ namespace SelviNia
                 if (!noLock) SetBusy(true, "Reading Power-up (coils32..47) ...");
 
                 // The power-up mask uses coils 32..47.
-                var m0 = await ReadMaskFromCoilsAsync(32);
+                var m0 = await ReadMaskFromCoilsAsync(COIL_PWR_MASK_BASE);
                 if (!m0.ok)
                 {
                     RecordNoResponse("Read Power-up Mask (coils32..47)");
@@ -2086,7 +2086,7 @@ namespace SelviNia
                 ushort mask = ParseHexU16(tbPwrMaskHex.Text, 0x0000);
 
                 // A failure partway through leaves the lower coils written and the rest unchanged.
-                bool okM = await WriteMaskToCoilsAsync(32, mask);
+                bool okM = await WriteMaskToCoilsAsync(COIL_PWR_MASK_BASE, mask);
                 if (!okM)
                 {
                     RecordNoResponse("Write Power-up Mask (coils32..47)");
@@ -2154,7 +2154,7 @@ namespace SelviNia
             if (InvokeRequired) { BeginInvoke(new Action(UpdateBottomDiDoUi)); return; }
 
             // DO colors
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < DO_COUNT; i++)
             {
                 // DO bits beyond 3 are never painted; only coils 16..19 have buttons.
                 bool on = (_doState & (1 << i)) != 0;
@@ -2163,7 +2163,7 @@ namespace SelviNia
             }
 
             // DI colors
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < DI_COUNT; i++)
             {
                 // _diState8 = 0x81 lights DI0 and DI7.
                 bool on = (_diState8 & (1 << i)) != 0;
