@@ -1933,7 +1933,7 @@ namespace SelviNia
                 cbCfsEnable.Checked = (enRaw != 0);
 
                 // Timeout: spec units are 100 ms. UI shows seconds.
-                decimal sec = (decimal)t01 / 10.0M;
+                decimal sec = t01 / 10.0M;
 
                 // Clamp to NumericUpDown range
                 sec = Math.Max(nudCfsTimeoutSec.Minimum, Math.Min(nudCfsTimeoutSec.Maximum, sec));
