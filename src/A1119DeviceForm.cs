@@ -748,7 +748,7 @@ namespace SelviNia
             var tbl = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
-                ColumnCount = 1,        // ✅ สำคัญ: กันซ้อน
+                ColumnCount = 1,        // สำคัญ: กันซ้อน
                 RowCount = 1
             };
             gbDiNow.Controls.Add(tbl);
@@ -789,7 +789,7 @@ namespace SelviNia
             var tbl = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
-                ColumnCount = 1,        // ✅ สำคัญ: กันซ้อน
+                ColumnCount = 1,        // สำคัญ: กันซ้อน
                 RowCount = 1
             };
             gbAiOnlineNow.Controls.Add(tbl);
